@@ -54,7 +54,7 @@ public sealed class BeeldDialoog : Form
     /// Each change restarts this timer, and only a tick 40 ms after the last change renders the
     /// preview.
     /// </summary>
-    private readonly Timer _even = new() { Interval = 40 };
+    private readonly System.Windows.Forms.Timer _even = new() { Interval = 40 };
 
     public Beeldinstelling Instelling { get; private set; } = new();
 

@@ -43,6 +43,12 @@ public sealed class Beeldinstelling
     }
 }
 
+/// <summary>Kleur, grijs of zwart-wit, in de volgorde van de keuze in het scherm.</summary>
+public enum Kleuren { Kleur, Grijs, ZwartWit }
+
+/// <summary>De bytes van één nieuw afbeelding-object: JPEG, of één bit per punt bij zwart-wit.</summary>
+public sealed record NieuwBeeld(byte[] Bytes, int Breed, int Hoog, bool ZwartWit);
+
 public static class Beeldwerk
 {
     /// <summary>Tekent een beeld als 24-bits bitmap, desgewenst op andere afmetingen.</summary>

@@ -37,7 +37,7 @@ public static class Native
 	/// Compared with FPDF_GetLastError after a load returns zero, to tell a wrong or missing
 	/// password apart from other failures.
 	/// </summary>
-	public const uint ErrPassword = 4;
+	public const uint FPDF_ERR_FILE = 2, FPDF_ERR_FORMAT = 3, FPDF_ERR_PASSWORD = 4, FPDF_ERR_SECURITY = 5;
 
 	[DllImport(Dll)] public static extern int FPDF_GetPageCount(nint doc);
 	[DllImport(Dll)] public static extern nint FPDF_LoadPage(nint doc, int index);
@@ -84,7 +84,7 @@ public static class Native
 	/// <summary>
 	/// These bits are combined into the flags argument of the render and form-draw calls.
 	/// </summary>
-	public const int Annot = 0x01;
+	public const int FPDF_ANNOT = 0x01;
 	public const int LcdText = 0x02;
 	/// <summary>
 	/// The rectangle and rotation must be the same ones used to render the page, or the mapped
@@ -322,6 +322,9 @@ public static class Native
 	[DllImport(Dll)] public static extern unsafe nuint FPDFAnnot_GetFormFieldName(nint form, nint annot, char* buffer, nuint length);
 	[DllImport(Dll)] public static extern int FPDFAnnot_IsChecked(nint form, nint annot);
 	[DllImport(Dll)] public static extern int FPDFAnnot_GetRect(nint annot, out RectF rect);
+
+	public const int FPDFBitmap_BGRA = 4, FPDF_FONT_TRUETYPE = 2, RENDER_INVISIBLE = 3, LINECAP_ROUND = 1, LINEJOIN_ROUND = 1;
+	public const int FORMTYPE_NONE = 0, FPDF_ANNOT_WIDGET = 20;
 
 	// PDFium is single-threaded; all calls must be serialised.
 	public static readonly object Slot = new();

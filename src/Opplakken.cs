@@ -53,6 +53,8 @@ public sealed class TekstOpplak : Opplak
     }
 }
 
+public enum Markering { Vink, Kruis, Punt }
+
 /// <summary>Een vinkje, een kruisje of een punt.</summary>
 public sealed class MarkOpplak : Opplak
 {

@@ -13,6 +13,9 @@ namespace Pdf;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 
+/// <summary>Wat een klik op de pagina doet.</summary>
+public enum Gereedschap { Kiezen, Bewerken, Tekst, Vink, Kruis, Handtekening }
+
 /// <summary>Toont het werkstuk als pagina's onder elkaar, met opplakkingen en bewerking.</summary>
 public sealed class Weergave : ScrollableControl
 {

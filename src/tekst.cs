@@ -5,7 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using Native;
+using static Pdf.Native;
 
 namespace Pdf;
 
@@ -46,4 +46,19 @@ public sealed class Regel
   public RectangleF Vak;
   public string Tekst = "";
   public Stuk Eerste;
+}
+
+/// <summary>Waar een object staat: het pad door de formulieren en zijn nummer op dat niveau.</summary>
+public sealed record Plek(int[] Formulieren, int Nummer)
+{
+  public string Niveau => string.Join(",", Formulieren);
+}
+
+/// <summary>Eén teken van de pagina: de letter, het stuk waar hij uit komt (of -1), zijn oorsprong en vak.</summary>
+public struct Teken
+{
+  public char C;
+  public int Stuk;
+  public double X, Y;
+  public RectangleF Vak;
 }
