@@ -37,7 +37,7 @@ public sealed class BeeldDialoog : Form
     /// </summary>
     private static string Getal(float v) => v > 0 ? $"+{v:0}" : $"{v:0}";
 
-    private int D(int v) => LogicalToDeviceUnits(v);
+    private int D(int v) => this.LogicalToDeviceUnits(v);
 
     private readonly FlowLayoutPanel _rechts = new() { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Dock = DockStyle.Fill };
     private readonly Schuif _helder = new("Helderheid", -100, 100, 1, Getal);

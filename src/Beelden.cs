@@ -204,7 +204,7 @@ public static class Beeldwerk
                 for (int yb = 0; yb < bh; yb++)
                 for (int xb = 0; xb < bw; xb++)
                 {
-                    Array.Clear(hist);
+                    Array.Clear(hist, 0, hist.Length);
                     // Only every blok/16-th pixel in each direction is sampled, every 4th for
                     // 70-pixel blocks.
                     int m = 0, stap = Math.Max(1, blok / 16);
@@ -401,7 +401,7 @@ public static class Beeldwerk
     public static unsafe Bitmap? Lees(nint obj)
     {
         nint vat = Native.FPDFImageObj_GetBitmap(obj);
-        if (vat == nint.Zero) return null;
+        if (vat == IntPtr.Zero) return null;
         try
         {
             int b = Native.FPDFBitmap_GetWidth(vat), h = Native.FPDFBitmap_GetHeight(vat);

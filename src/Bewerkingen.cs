@@ -255,7 +255,7 @@ public static class Bewerkingen
     /// <summary>
     /// Een plaatje naar jpeg met de gegeven kwaliteit.
     /// </summary>
-    public static byte[] Jpeg(System.Drawing.Bitmap b, long kwaliteit)
+    public static byte[] Jpeg(System.Drawing.Bitmap b, long kwaliteit = 90)
     {
         // Looks up the installed JPEG encoder so that a quality parameter can be passed.
         System.Drawing.Imaging.ImageCodecInfo codec = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
@@ -386,9 +386,9 @@ public static class Bewerkingen
 
         List<List<int>> lijst = new();
         // Komma en puntkomma scheiden allebei.
-        foreach (string deel in tekst.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string deel in tekst.Split(',', ';').Select(d => d.Trim()).Where(d => d != ""))
         {
-            string[] uit = deel.Split('-', StringSplitOptions.TrimEntries);
+            string[] uit = deel.Split('-').Select(d => d.Trim()).ToArray();
             int van, tot;
             if (uit.Length == 1) van = tot = Getal(uit[0], -1);
             else if (uit.Length == 2) { van = Getal(uit[0], 1); tot = Getal(uit[1], aantal); }

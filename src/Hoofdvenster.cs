@@ -49,7 +49,7 @@ public sealed class Hoofdvenster : Form
     /// Scales a size given at 96 DPI to the window's current DPI, because AutoScaleMode is None and
     /// nothing is scaled for us. At 144 DPI, D(200) gives 300.
     /// </summary>
-    int D(int v) => LogicalToDeviceUnits(v);
+    int D(int v) => this.LogicalToDeviceUnits(v);
 
     // ----- de onderdelen -----
     readonly Balk _balk = new();
@@ -217,20 +217,20 @@ public sealed class Hoofdvenster : Form
         _balk.Voeg("openen", "\uE8E5", "Openen", $"PDF of afbeeldingen openen (Ctrl+O)");
         _balk.Voeg("opslaan", "\uE74E", "Opslaan", "Opslaan (Ctrl+S)");
         _balk.Voeg("opslaanals", "\uE792", "", "Opslaan als (Ctrl+Shift+S)");
-        _balk.Voeg("terug", "\uE7A7", "", "Ongedaan maken (Ctrl+Z)", sep: true);
+        _balk.Voeg("terug", "\uE7A7", "", "Ongedaan maken (Ctrl+Z)", groep: true);
         _balk.Voeg("vooruit", "\uE7A6", "", "Opnieuw (Ctrl+Y)");
-        _balk.Voeg("toevoegen", "\uE710", "Toevoegen", "Pagina's uit een andere PDF of afbeeldingen toevoegen, na de gekozen pagina", sep: true);
+        _balk.Voeg("toevoegen", "\uE710", "Toevoegen", "Pagina's uit een andere PDF of afbeeldingen toevoegen, na de gekozen pagina", groep: true);
         // Left rotation uses the same icon as right rotation, drawn mirrored.
         _balk.Voeg("links", "\uE72C", "", "Linksom draaien (Ctrl+Shift+R)").Gespiegeld = true;
         _balk.Voeg("rechts", "\uE72C", "", "Rechtsom draaien (Ctrl+R)");
         _balk.Voeg("weg", "\uE74D", "", "Gekozen pagina's verwijderen (Delete)");
         _balk.Voeg("uitpakken", "\uE8C8", "", "Gekozen pagina's opslaan als nieuwe PDF");
-        _balk.Voeg("bewerken", "\uE70F", "Bewerken", "Bestaande tekst en afbeeldingen wijzigen (E)", sep: true);
+        _balk.Voeg("bewerken", "\uE70F", "Bewerken", "Bestaande tekst en afbeeldingen wijzigen (E)", groep: true);
         _balk.Voeg("tekst", "\uE8D2", "Tekst", "Nieuwe tekst op de pagina zetten (T)");
         _balk.Voeg("vink", "\uE73E", "", "Vinkje zetten (V)");
         _balk.Voeg("kruis", "\uE711", "", "Kruisje zetten (X)");
         _balk.Voeg("handtekening", "\uEE56", "Handtekening", "Handtekening zetten (H)");
-        _balk.Voeg("splitsen", "\uE8C6", "Splitsen", "In meerdere PDF-bestanden splitsen", sep: true);
+        _balk.Voeg("splitsen", "\uE8C6", "Splitsen", "In meerdere PDF-bestanden splitsen", groep: true);
         _balk.Voeg("comprimeren", "\uE73F", "Comprimeren", "Kleiner maken");
         _balk.Voeg("beveiligen", "\uE72E", "Beveiligen", "Beveiligen met een wachtwoord");
         _balk.Voeg("afbeeldingen", "\uEB9F", "Afbeeldingen", "Pagina's opslaan als PNG of JPEG");
@@ -1513,8 +1513,8 @@ public sealed class Hoofdvenster : Form
         if (WindowState == FormWindowState.Normal)
         {
             // De grootte wordt in logische punten bewaard, zodat hij op ieder scherm zo groot terugkomt
-            inst.Breedte = (int)(Width / (DeviceDpi / 96f));
-            inst.Hoogte = (int)(Height / (DeviceDpi / 96f));
+            inst.Breedte = (int)(Width / (this.DeviceDpi / 96f));
+            inst.Hoogte = (int)(Height / (this.DeviceDpi / 96f));
         }
         inst.Tekstgrootte = _weergave.Tekstgrootte;
         inst.Bewaar();

@@ -71,11 +71,11 @@ public sealed class Miniaturen : ScrollableControl
     /// <summary>
     /// Scale factor for pen widths and radii, e.g. 144 DPI gives 1.5.
     /// </summary>
-    private float S => DeviceDpi / 96f;
+    private float S => this.DeviceDpi / 96f;
     /// <summary>
     /// Converts logical pixels to device pixels, e.g. D(8) is 12 at 150 %.
     /// </summary>
-    private int D(int v) => LogicalToDeviceUnits(v);
+    private int D(int v) => this.LogicalToDeviceUnits(v);
 
     public Miniaturen()
     {

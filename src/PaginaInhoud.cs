@@ -61,7 +61,7 @@ public sealed class PaginaInhoud
         var page = doc.Pagina(index);
         // Starts at the page level with an empty path and the identity matrix; this must run
         // before the character pass because ZoekDubbel and HaalDubbelEruit read _omheen.
-        Loop(page, nint.Zero, [], new Native.Matrix { A = 1, D = 1 }, doc.Omrekening(index));
+        Loop(page, IntPtr.Zero, [], new Native.Matrix { A = 1, D = 1 }, doc.Omrekening(index));
 
         // tekst en tekens per letter
         var tp = Native.FPDFText_LoadPage(page);
@@ -87,7 +87,7 @@ public sealed class PaginaInhoud
                 // tekens die PDFium zelf invoegt staan niet in het document en horen bij geen stuk
                 if (Native.FPDFText_IsGenerated(tp, i) == 1) continue;
                 nint o = Native.FPDFText_GetTextObject(tp, i);
-                if (o == nint.Zero) continue;
+                if (o == IntPtr.Zero) continue;
                 if (!stukken.TryGetValue(o, out int p))
                 {
                     float g; Native.FPDFTextObj_GetFontSize(o, out g);
@@ -412,11 +412,11 @@ public sealed class PaginaInhoud
             if (onder[d] >= 0) continue;
             for (int x = d; x >= 0; x = paD[x])
             {
-                nieuw.AddRange(Tekens[delen[x].van..delen[x].tot]);
+                nieuw.AddRange(Tekens.Skip(delen[x].van).Take(delen[x].tot - delen[x].van));
                 // rest holds the characters between this part and the next part in original order,
                 // which is not necessarily the next part in the chain.
                 int verder = x + 1 < n ? delen[x + 1].van : Tekens.Length;
-                var rest = Tekens[delen[x].tot..verder];
+                var rest = Tekens.Skip(delen[x].tot).Take(verder - delen[x].tot).ToArray();
                 // At the end of a chain the gap text is kept as it is, and if it contains no line
                 // end or space, a generated "\r\n" separates the chain from what follows.
                 if (paD[x] < 0) { nieuw.AddRange(rest); if (!rest.Any(t => t.C is '\n' or '\r' or ' ')) { nieuw.Add(new() { C = '\r', Stuk = -1 }); nieuw.Add(new() { C = '\n', Stuk = -1 }); } }
@@ -508,7 +508,7 @@ public sealed class PaginaInhoud
     }
 
     /// <summary>Alle plekken waar de tekst voorkomt, zonder onderscheid tussen hoofd- en kleine letters</summary>
-    public List<(int van, int tot)> Zoek(string wat)
+    public List<(int Van, int Tot)> Zoek(string wat)
     {
         var uit = new List<(int, int)>();
         if (wat.Length == 0) return uit;

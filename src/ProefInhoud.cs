@@ -367,7 +367,7 @@ internal static class ProefInhoud
             }
             // Met verborgen tekst staat de tekst nog wel op de scan, zichtbaar mag hij niet zijn.
             using var eerder = werk.Doc.Teken(1, 595, 842, true, true);
-            werk.ZetHerkend(beelden, verborgen: true);
+            werk.ZetHerkend(beelden, stap: true);
             using var na = werk.Doc.Teken(1, 595, 842, true, true);
             // Page 1 rendered before and after adding the hidden text must match at every pixel.
             moet(Anders(eerder, na, (_, _) => true) == 0, "herkende tekst is onzichtbaar");
@@ -417,7 +417,7 @@ internal static class ProefInhoud
             // Snij gives fractions of the page: 10% in from the left, 5% from the top, 80% wide
             // and 90% high.
             var inst = new Beeldinstelling { PapierWit = true, Kleuren = Kleuren.ZwartWit, Snij = new RectangleF(0.1f, 0.05f, 0.8f, 0.9f), Wissen = [new RectangleF(0.40f, 0.30f, 0.10f, 0.10f)] };
-            using var bew = Beeldwerk.Pas(was, inst, draai: true);
+            using var bew = Beeldwerk.Pas(was, inst, snijden: true);
             bew.Save(Path.Combine(map, "scan-zw.png"));
             werk.WijzigScans([(1, Beeldwerk.Verpak(bew, inst.Kleuren), inst.Snij)]);
             var na = werk.Doc.Maat(1);
@@ -448,7 +448,7 @@ internal static class ProefInhoud
             // A fresh, straight, stained scan. After PapierWit, the pixel at (1600, 2300) in the
             // shaded corner must be above 245 in every channel.
             using var was = Scanbeeld(0);
-            using var bew = Beeldwerk.Pas(was, new Beeldinstelling { PapierWit = true }, draai: true);
+            using var bew = Beeldwerk.Pas(was, new Beeldinstelling { PapierWit = true }, snijden: true);
             bew.Save(Path.Combine(map, "papier-wit.png"));
             var hoek = bew.GetPixel(1600, 2300);
             moet(hoek.R > 245 && hoek.G > 245 && hoek.B > 245, $"papier is wit, ook in de schaduw ({hoek.R},{hoek.G},{hoek.B})");

@@ -41,7 +41,7 @@ internal static class Program
 
         // Keuring (zie Keuring.cs), zonder venster.
         if (args.Length >= 3 && args[0] == "--keuring")
-            return Keuring.Run(args[1], args[2..]);
+            return Keuring.Run(args[1], args.Skip(2).ToArray());
 
         // Het icoon van deze versie op schijf (zie Icoon.cs).
         if (args.Length >= 2 && args[0] == "--icoon")

@@ -87,8 +87,8 @@ public static class Updater
         {
             r.EnsureSuccessStatusCode();
             var total = r.Content.Headers.ContentLength ?? rel.Size;
-            await using var src = await r.Content.ReadAsStreamAsync(ct);
-            await using var dst = File.Create(path);
+            using var src = await r.Content.ReadAsStreamAsync(ct);
+            using var dst = File.Create(path);
             var buf = new byte[1 << 16];
             long done = 0;
             int n;

@@ -18,7 +18,7 @@ public class Dialoog : Form
     /// <summary>
     /// AutoScaleMode is None, so every pixel size is scaled for DPI through D.
     /// </summary>
-    protected int D(int v) => LogicalToDeviceUnits(v);
+    protected int D(int v) => this.LogicalToDeviceUnits(v);
 
     public Dialoog(string titel, int breedte = 440)
     {
@@ -89,7 +89,7 @@ public class Dialoog : Form
         return c;
     }
 
-    protected Knop KnopToe(string tekst, DialogResult r, bool accent = false)
+    protected Knop KnopToe(string tekst, DialogResult r = DialogResult.None, bool accent = false)
     {
         Knop k = new(tekst, accent) { Margin = new(D(8), 0, 0, 0) };
         k.Pas();

@@ -178,12 +178,12 @@ public sealed class Weergave : ScrollableControl
     /// <summary>
     /// Converts 96-dpi logical pixels to device pixels. For example, D(16) is 24 at 144 dpi.
     /// </summary>
-    private int D(int v) => LogicalToDeviceUnits(v);
+    private int D(int v) => this.LogicalToDeviceUnits(v);
     /// <summary>
     /// DPI factor, for example 1.5 at 144 dpi. Zoom limits and the percentage display are scaled by
     /// it.
     /// </summary>
-    private float S => DeviceDpi / 96f;
+    private float S => this.DeviceDpi / 96f;
 
     /// <summary>
     /// Builds one rectangle per page at scroll position 0. Pages are stacked starting D(24) from

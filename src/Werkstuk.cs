@@ -70,7 +70,7 @@ public sealed class Werkstuk : IDisposable
     /// </summary>
     public Werkstuk(PdfDoc doc, string? pad) { Doc = doc; Pad = pad; Paginas = [.. Enumerable.Range(0, doc.Aantal).Select(_ => new PaginaInfo())]; }
 
-    public static Werkstuk Open(string pad, string? wachtwoord)
+    public static Werkstuk Open(string pad, string? wachtwoord = null)
     {
         var doc = PdfDoc.Open(File.ReadAllBytes(pad), wachtwoord, true);
         // The password is kept only when the file is actually encrypted, so Opslaan reapplies it
@@ -285,7 +285,7 @@ public sealed class Werkstuk : IDisposable
         // pixels, because the limit 9000/792 ≈ 11.4 is higher.
         gewenst = Math.Min(Math.Clamp(gewenst, 100.0 / 72, 400.0 / 72), 9000 / Math.Max(m.Width, m.Height));
         return Doc.Teken(pagina, (int)Math.Round(m.Width * gewenst), (int)Math.Round(m.Height * gewenst),
-            licht: false, randen: false);
+            velden: false, annotaties: false);
     }
 
     public void WijzigScans(IReadOnlyList<(int Pagina, NieuwBeeld Nieuw, RectangleF Vak)> scans)
