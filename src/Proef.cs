@@ -68,22 +68,23 @@ public static class Proef
                 doc.Tekst(p, tekst, grootte, Color.Black, 1, 0, 0, 1, x, 842 - y);
             void L(int p, params (double x, double y)[] punten) =>
                 doc.Lijn(p, [.. punten.Select(q => (q.x, 842 - q.y))], 0.8f, Color.Black);
-            for (int p = 0; p < aantal; p++)
-            {
-                doc.NieuwePagina(p, 595, 842);
-                T(p, $"Pagina {p + 1} van {aantal}", 260, 810, 9);
-            }
+            // Eerst alle pagina's: een nieuwe pagina sluit de open pagina's, met wat er nog niet vastlag.
+            for (int p = 0; p < aantal; p++) doc.NieuwePagina(p, 595, 842);
+            for (int p = 0; p < aantal; p++) T(p, $"Pagina {p + 1} van {aantal}", 260, 810, 9);
             T(0, "Huurovereenkomst garagebox", 72, 80, 20);
             T(0, "Deze overeenkomst is gesloten tussen de verhuurder en de huurder.", 72, 120);
             T(0, "Er is een garagebox te huren aan de rand van de stad.", 72, 140);
             T(0, "De huurprijs bedraagt 95 euro per maand, vooruit te betalen.", 72, 160);
             T(0, "Elke maand volgt een factuur. De opzegtermijn is een maand.", 72, 180);
             T(0, "De huurder gebruikt de box alleen voor de auto en de spullen die", 72, 200);
-            // Een regel in losse stukken met ruimte ertussen, zoals tabs die geven.
-            T(0, "daarbij horen. Opslag van", 72, 220);
-            T(0, "brandbare stoffen", 230, 220);
-            T(0, "is", 340, 220);
-            T(0, "niet toegestaan.", 370, 220);
+            // Een regel in losse stukken, met ruimte ertussen zoals tabs die geven.
+            double x = 72;
+            using (var maat = new Font("Arial", 100f, GraphicsUnit.Pixel))
+                foreach (var stuk in new[] { "daarbij horen. Opslag van", "brandbare stoffen", "is", "niet toegestaan." })
+                {
+                    T(0, stuk, x, 220);
+                    x += TextRenderer.MeasureText(stuk, maat, Size.Empty, TextFormatFlags.NoPadding).Width / 100.0 * 11 + 5;
+                }
             T(0, "Gegevens", 72, 270, 14);
             T(0, "Box 14, Industrieweg 3, Utrecht", 72, 296);
             T(0, "Naam:", 72, 326);

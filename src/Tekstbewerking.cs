@@ -44,7 +44,7 @@ public static class Tekstbewerking
 			}
 			// The counts are read from uit rather than pdf because inserted objects change the
 			// page content.
-			var resultaat = Ingreep.Wijzig(uit, pagina, bw.Ingrepen, [], Tellingen(uit, pagina));
+			var resultaat = Ingreep.Wijzig(uit, pagina, [.. bw.Ingrepen.Distinct()], [], Tellingen(uit, pagina));
 			Controleer(pdf, resultaat, pagina, bw.Vrij);
 			bw.Nakijken(resultaat); // de nieuwe tekst is terug te lezen
 			return resultaat;
