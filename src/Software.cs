@@ -331,7 +331,7 @@ internal static class Program
             // Draws the window at its current size; closing the main form then ends
             // Application.Run and the mode returns 0.
             using var bitmap = new Bitmap(f.Width, f.Height);
-            f.DrawToBitmap(bitmap, new Rectangle(Point.Empty, f.Size));
+            f.TekenInBitmap(bitmap, new Rectangle(Point.Empty, f.Size));
             bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
             f.Close();
         };

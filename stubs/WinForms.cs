@@ -2,7 +2,8 @@
  * Stand-in: the few newer Windows Forms members that the code calls and Mono's Windows Forms
  * lacks (DPI scaling, SetHighDpiMode, PlaceholderText, the folder dialog's title and start
  * folder). Mono draws at one DPI, so these scale by the screen's DPI and keep the other values
- * beside the control; they do nothing a Mono window cannot show.
+ * beside the control; they do nothing a Mono window cannot show. TekenInBitmap stands in for
+ * DrawToBitmap, which under Mono draws a control without its children.
  */
 using System.Runtime.CompilerServices;
 
@@ -38,6 +39,28 @@ public static class WinFormsAanvulling
     {
         public int DeviceDpi => Dpi;
         public int LogicalToDeviceUnits(int waarde) => (int)Math.Round(waarde * Dpi / 96.0);
+
+        /// <summary>Zoals DrawToBitmap, met de zichtbare onderdelen erin, van achter naar voor.</summary>
+        public void TekenInBitmap(Bitmap b, Rectangle vak)
+        {
+            c.DrawToBitmap(b, vak);
+            using var g = Graphics.FromImage(b);
+            Kinderen(c, g, new Point(vak.X, vak.Y) + (Size)c.PointToScreen(Point.Empty) - (Size)(c.Parent?.PointToScreen(c.Location) ?? c.Location));
+        }
+    }
+
+    private static void Kinderen(Control ouder, Graphics g, Point oorsprong)
+    {
+        for (int i = ouder.Controls.Count - 1; i >= 0; i--)
+        {
+            var kind = ouder.Controls[i];
+            if (!kind.Visible || kind.Width <= 0 || kind.Height <= 0) continue;
+            using var beeld = new Bitmap(kind.Width, kind.Height);
+            kind.DrawToBitmap(beeld, new Rectangle(0, 0, kind.Width, kind.Height));
+            var plek = oorsprong + (Size)kind.Location;
+            g.DrawImage(beeld, plek);
+            Kinderen(kind, g, plek + (Size)kind.PointToScreen(Point.Empty) - (Size)ouder.PointToScreen(kind.Location));
+        }
     }
 
     extension(TextBox t)
