@@ -80,11 +80,11 @@ internal static class Program
 
         // Installeren, bijwerken en verwijderen: het installatieprogramma
         // PDF-Setup.exe start zo zelf, alleen voor het gemak ook hier.
-        if (Setup.IsSetup(args))
-            return Setup.Start(args);
-        // Only reached when IsSetup returned false for these arguments.
+        // Verwijderen comes first, because its /S would otherwise make IsSetup install silently.
         if (args.Length > 0 && args[0] == "--verwijderen")
             return Verwijderen(args.Contains("/S"));
+        if (Setup.IsSetup(args))
+            return Setup.Start(args);
 
         // Files are opened on Shown, so the main window is visible and laid out before Open runs;
         // with "a.pdf --x b.pdf" the paths are a.pdf and b.pdf.
