@@ -726,6 +726,7 @@ public sealed class Hoofdvenster : Form
                 plek += n; totaal += n;
             }
             BeeldenWeg();
+            if (wisGeschiedenis) _w.WisGeschiedenis();
         }
         catch (Exception ex)
         {

@@ -324,7 +324,7 @@ public sealed class Miniaturen : ScrollableControl
     /// Without this, these keys would go to form navigation instead of OnKeyDown.
     /// </summary>
     protected override bool IsInputKey(Keys k) =>
-        k is Keys.Up or Keys.Down or Keys.Home or Keys.End || base.IsInputKey(k);
+        (k & Keys.KeyCode) is Keys.Up or Keys.Down or Keys.Home or Keys.End || base.IsInputKey(k);
 
     protected override void OnKeyDown(KeyEventArgs e)
     {

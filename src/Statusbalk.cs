@@ -99,7 +99,7 @@ public sealed class Leeg : Getekend
         var g = e.Graphics;
         g.Clear(BackColor);
         var f = TextFormatFlags.HorizontalCenter | TextFormatFlags.Bottom | TextFormatFlags.NoPadding;
-        using var titel = Stijl.Titel(16);
+        var titel = Stijl.Titel(16);
         TextRenderer.DrawText(g, "Geen document geopend", titel, new Rectangle(0, 0, Width, Height / 2 - D(28)), Stijl.Tekst, f);
         TextRenderer.DrawText(g, "Open een PDF, sleep er een hierheen, of maak er een van afbeeldingen.", Font,
             new Rectangle(0, 0, Width, Height / 2 - D(8)), Stijl.Sub, f);

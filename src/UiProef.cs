@@ -57,6 +57,25 @@ static class UiProef
             try
             {
                 await Task.Delay(300);
+                // The empty panel is drawn twice: its title font belongs to Stijl's cache.
+                var leeg = f.Controls.OfType<Leeg>().Single();
+                bool tekent = true;
+                using (var bmp = new Bitmap(leeg.Width, leeg.Height))
+                    try { for (int i = 0; i < 2; i++) leeg.DrawToBitmap(bmp, leeg.ClientRectangle); }
+                    catch (ArgumentException) { tekent = false; }
+                assert(tekent, "leeg vlak tekent ook een tweede keer");
+
+                // Two files open as one document with nothing to undo; redoing the removal of the
+                // current last page leaves a page that exists current.
+                f.Open(new[] { bron, bron });
+                assert(f.ProefWerkstuk!.Aantal == 12 && !f.ProefWerkstuk.KanTerug, "twee bestanden open, niets terug te zetten");
+                f.ProefKies(11);
+                f.ProefOpdracht("weg");
+                f.ProefOpdracht("terug");
+                f.ProefWeergave.NaarPagina(11);
+                f.ProefOpdracht("vooruit");
+                assert(f.ProefWeergave.Huidig == 10, $"huidige pagina {f.ProefWeergave.Huidig + 1} van {f.ProefWerkstuk.Aantal}");
+
                 f.Open(new[] { bron });
                 var werk = f.ProefWerkstuk;
                 var weergave = f.ProefWeergave;

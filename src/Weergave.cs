@@ -165,6 +165,7 @@ public sealed class Weergave : ScrollableControl
         _selecteert = false;
         WisCache();
         Indelen();
+        if (Huidig >= _vakken.Count) BijwerkenHuidig();
         Invalidate();
     }
 

@@ -106,6 +106,9 @@ public sealed class Werkstuk : IDisposable
         Gewijzigd = true;
     }
 
+    /// <summary>Vergeet alle stappen, voor een document dat net uit meerdere bestanden is samengesteld.</summary>
+    public void WisGeschiedenis() { _terug.Clear(); _vooruit.Clear(); }
+
     private void Ondergrens()
     {
         // Het oudste op de bodem laten wegvallen.
