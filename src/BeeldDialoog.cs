@@ -30,7 +30,7 @@ public sealed class BeeldDialoog : Form
     /// </summary>
     private bool _stil;
 
-    public bool OokAndere => _andere.Visible && _andere.Aan;
+    public bool OokAndere => _andere.Aan;
 
     /// <summary>
     /// Whole numbers with an explicit plus for positive values: 12 shows as +12, -5 as -5, 0 as 0.

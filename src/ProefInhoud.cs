@@ -539,6 +539,16 @@ internal static class ProefInhoud
         // After one undo the tilt is back, so ZoekHoek again finds about -1.5.
         using (var beeld = werk.ScanBeeld(0)) moet(Math.Abs(Beeldwerk.ZoekHoek(beeld) + 1.5f) < 0.2f, "scan bewerken is in één stap terug");
 
+        // "Ook op de andere scan", ticked, still holds once the dialog has closed.
+        using (var beeld = werk.ScanBeeld(0))
+        using (var dlg = new BeeldDialoog(beeld, true, 1))
+        {
+            IEnumerable<Control> Alle(Control c) => c.Controls.Cast<Control>().SelectMany(x => Alle(x).Prepend(x));
+            dlg.Shown += (_, _) => { Alle(dlg).OfType<Vinkje>().Single(x => x.Text.StartsWith("Ook op")).Aan = true; dlg.DialogResult = DialogResult.OK; };
+            dlg.ShowDialog(f);
+            moet(dlg.OokAndere, "ook op de andere scan blijft aangevinkt");
+        }
+
         // Een stuk tekst op de pagina, vanaf het venster: de paginacoördinaat werkt
         // terug naar een punt op het scherm.
         Point Punt(PaginaInhoud p, string t, int pagina = 0, bool eind = false)
