@@ -185,7 +185,7 @@ public sealed class Balk : Getekend
         {
             if (k.NieuweGroep)
             {
-                int x = k.Rechts ? k.Vak.Right + D(10) : k.Vak.X - D(10);   // het lijntje dat groepen scheidt
+                int x = k.Vak.X - D(10);   // het lijntje dat groepen scheidt
                 using Pen lijn = new(Stijl.Rand);
                 g.DrawLine(lijn, x, k.Vak.Y + D(8), x, k.Vak.Bottom - D(8));
             }

@@ -153,7 +153,7 @@ public static class Bewerkingen
             // decoded bitmap, not on the PDF entry.
             hele = new System.Drawing.Bitmap(new MemoryStream(raw));
             // Een CMYK-jpeg blijft zoals hij is.
-            if ((hele.Flags & (int)System.Drawing.Imaging.ImageFlags.ColorSpaceCmyk) != 0) return false;
+            if ((hele.Flags & (int)System.Drawing.Imaging.ImageFlags.ColorSpaceCmyk) != 0) { hele.Dispose(); return false; }
         }
         else
         {
@@ -283,37 +283,42 @@ public static class Bewerkingen
     {
         PdfDoc doc = PdfDoc.Nieuw();
         int i = 0;
-        foreach (string pad in paden)
+        // A picture that cannot be read stops the loop; the half-built document is freed first.
+        try
         {
-            byte[] raw = File.ReadAllBytes(pad);
-            using System.Drawing.Bitmap b = new(new MemoryStream(raw));
+            foreach (string pad in paden)
+            {
+                byte[] raw = File.ReadAllBytes(pad);
+                using System.Drawing.Bitmap b = new(new MemoryStream(raw));
 
-            // Een foto van de telefoon hangt er vaak nog voorover op. De draai naar de pixels brengen.
-            bool jpeg = b.RawFormat.Guid == System.Drawing.Imaging.ImageFormat.Jpeg.Guid;
-            // Rotation happens before the width and height are read, so page orientation follows
-            // the upright picture.
-            bool gedraaid = RechtOp(b);
-            bool rug = (b.Flags & (int)System.Drawing.Imaging.ImageFlags.ColorSpaceCmyk) != 0;
+                // Een foto van de telefoon hangt er vaak nog voorover op. De draai naar de pixels brengen.
+                bool jpeg = b.RawFormat.Guid == System.Drawing.Imaging.ImageFormat.Jpeg.Guid;
+                // Rotation happens before the width and height are read, so page orientation follows
+                // the upright picture.
+                bool gedraaid = RechtOp(b);
+                bool rug = (b.Flags & (int)System.Drawing.Imaging.ImageFlags.ColorSpaceCmyk) != 0;
 
-            double w = b.Width, h = b.Height;
-            // A square picture counts as portrait.
-            bool liggend = w > h;
-            double paginaBreed = liggend ? A4Hoog : A4Breed, paginaHoog = liggend ? A4Breed : A4Hoog;
-            // Passend binnen de pagina, niet uitgerokken.
-            double f = Math.Min(paginaBreed / w, paginaHoog / h);
-            // Example with 4000×3000: a landscape page of 841.89×595.28 gives f = min(0.2105,
-            // 0.1984) = 0.1984, so the image is 793.7×595.28 and sits about 24.1 points from the
-            // left.
-            double iw = w * f, ih = h * f;
-            double links = (paginaBreed - iw) / 2, onder = (paginaHoog - ih) / 2;
+                double w = b.Width, h = b.Height;
+                // A square picture counts as portrait.
+                bool liggend = w > h;
+                double paginaBreed = liggend ? A4Hoog : A4Breed, paginaHoog = liggend ? A4Breed : A4Hoog;
+                // Passend binnen de pagina, niet uitgerokken.
+                double f = Math.Min(paginaBreed / w, paginaHoog / h);
+                // Example with 4000×3000: a landscape page of 841.89×595.28 gives f = min(0.2105,
+                // 0.1984) = 0.1984, so the image is 793.7×595.28 and sits about 24.1 points from the
+                // left.
+                double iw = w * f, ih = h * f;
+                double links = (paginaBreed - iw) / 2, onder = (paginaHoog - ih) / 2;
 
-            doc.NieuwePagina(i, paginaBreed, paginaHoog);
-            // The file's own bytes are embedded only for a JPEG that needed no rotation and is not
-            // CMYK. Otherwise the decoded, possibly rotated bitmap is passed instead.
-            bool eigen = jpeg && !gedraaid && !rug;
-            doc.Afbeelding(i, eigen ? raw : null, eigen ? null : b, iw, 0, 0, ih, links, onder);
-            doc.Vastleggen(i++);
+                doc.NieuwePagina(i, paginaBreed, paginaHoog);
+                // The file's own bytes are embedded only for a JPEG that needed no rotation and is not
+                // CMYK. Otherwise the decoded, possibly rotated bitmap is passed instead.
+                bool eigen = jpeg && !gedraaid && !rug;
+                doc.Afbeelding(i, eigen ? raw : null, eigen ? null : b, iw, 0, 0, ih, links, onder);
+                doc.Vastleggen(i++);
+            }
         }
+        catch { doc.Dispose(); throw; }
         return doc;
     }
 

@@ -106,8 +106,8 @@ public sealed class HandtekeningDialoog : Dialoog
 
     protected override bool Controleer()
     {
-        // een gekozen afbeelding gaat in haar eigen maat mee
-        if (_afbeelding is not null)
+        // een gekozen afbeelding gaat in haar eigen maat mee, zolang tekenen haar niet weghaalde
+        if (_afbeelding is not null && _vlak.Beeld is not null)
         {
             // The box is the image's own pixel size.
             _afbeelding.Vak = new RectangleF(0, 0, _afbeelding.Beeld.Width, _afbeelding.Beeld.Height);
@@ -209,7 +209,7 @@ public sealed class HandtekeningDialoog : Dialoog
                 var punten = lijn.Select(p => new PointF(p.X * S, p.Y * S)).ToArray();
                 // A stroke with only one point is drawn as a dot, since DrawLines needs at least
                 // two points.
-                if (punten.Length == 1) g.FillEllipse(new SolidBrush(pen.Color), punten[0].X - Dikte * S / 2, punten[0].Y - Dikte * S / 2, Dikte * S, Dikte * S);
+                if (punten.Length == 1) using (var kwast = new SolidBrush(pen.Color)) g.FillEllipse(kwast, punten[0].X - Dikte * S / 2, punten[0].Y - Dikte * S / 2, Dikte * S, Dikte * S);
                 else g.DrawLines(pen, punten);
             }
         }

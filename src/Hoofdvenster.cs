@@ -34,6 +34,8 @@ public sealed class Hoofdvenster : Form
     /// running search that finds a different value after a pause drops its results.
     /// </summary>
     int _zoekbeurt;
+    /// <summary>The last context menu shown; the next right-click disposes it.</summary>
+    ContextMenuStrip? _menu;
     /// <summary>
     /// The open document, or null when nothing is open; most handlers return early on null, and
     /// KnoppenBijwerken then disables every button except openen and over.
@@ -774,7 +776,8 @@ public sealed class Hoofdvenster : Form
     /// </summary>
     void Paginamenu(Point waar)
     {
-        var menu = new ContextMenuStrip { Font = Font, ShowImageMargin = false, BackColor = Stijl.Knopvlak };
+        _menu?.Dispose();
+        var menu = _menu = new ContextMenuStrip { Font = Font, ShowImageMargin = false, BackColor = Stijl.Knopvlak };
         menu.Items.Add("Rechtsom draaien", null, (_, _) => Draai(90));
         menu.Items.Add("Linksom draaien", null, (_, _) => Draai(-90));
         menu.Items.Add(new ToolStripSeparator());
@@ -1082,7 +1085,8 @@ public sealed class Hoofdvenster : Form
     {
         if (_w == null) return;
         var p = _w.Inhoud(pagina);
-        var menu = new ContextMenuStrip { Font = Font, ShowImageMargin = false, BackColor = Stijl.Knopvlak };
+        _menu?.Dispose();
+        var menu = _menu = new ContextMenuStrip { Font = Font, ShowImageMargin = false, BackColor = Stijl.Knopvlak };
         void Pak(string tekst, Action wat) => menu.Items.Add(tekst, null, (_, _) => wat());
 
         if (_weergave.HeeftSelectie)

@@ -168,6 +168,18 @@ public sealed class Miniaturen : ScrollableControl
         AutoScrollMinSize = new Size(0, y);
     }
 
+    protected override void Dispose(bool disposing)
+    {
+        // The timer and the cached bitmaps belong to this control and go with it.
+        if (disposing)
+        {
+            _tekenaar.Dispose();
+            foreach (Bitmap b in _plaatjes.Values) b.Dispose();
+            _plaatjes.Clear();
+        }
+        base.Dispose(disposing);
+    }
+
     protected override void OnResize(EventArgs e)
     {
         base.OnResize(e);

@@ -143,6 +143,7 @@ public static class Native
 	[DllImport(Dll)] public static extern int FPDFPath_SetDrawMode(nint path, int fillmode, int stroke);
 
 	[DllImport(Dll)] public static extern nint FPDFPageObj_NewImageObj(nint doc);
+	[DllImport(Dll)] public static extern void FPDFPageObj_Destroy(nint obj);
 	[DllImport(Dll)] public static extern unsafe int FPDFImageObj_SetBitmap(nint* pages, int count, nint obj, nint bitmap);
 	/// <summary>
 	/// This mirrors the native file-access struct. PDFium calls GetBlock with Param, a position, a

@@ -359,7 +359,8 @@ public sealed class PdfDoc : IDisposable
             Native.FPDFBitmap_Destroy(pdfBitmap);
             rgb.UnlockBits(data);
         }
-        if (!ok) throw new InvalidDataException("De afbeelding kan niet in de PDF worden gezet.");
+        // An object that never reached the page is not freed with it, so it is destroyed here.
+        if (!ok) { Native.FPDFPageObj_Destroy(obj); throw new InvalidDataException("De afbeelding kan niet in de PDF worden gezet."); }
 
         // The matrix gives the placement. Its a and d scale the unit square of the image to its
         // size on the page.

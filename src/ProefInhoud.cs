@@ -513,6 +513,16 @@ internal static class ProefInhoud
         v.ProefInvoer!.Text = "Box 28, Havenkade 12, Zwolle";
         v.Klaar();
         moet(werk.Inhoud(0).Regels.Any(r => r.Tekst == "Box 28, Havenkade 12, Zwolle"), "dezelfde regel nog een keer gewijzigd");
+        // A line still open when the view gets another document is applied to the old one.
+        v.ProefKlik(Punt(werk.Inhoud(0), "Box 28"));
+        v.ProefInvoer!.Text = "Box 29, Havenkade 12, Zwolle";
+        using (var ander = Werkstuk.Open(ruw))
+        {
+            v.W = ander;
+            v.W = werk;
+            moet(werk.Inhoud(0).Regels.Any(r => r.Tekst.StartsWith("Box 29")) && !ander.Inhoud(0).Tekst.Contains("Box 29"),
+                "open regel blijft bij het oude stuk");
+        }
         f.ProefOpslaan(Path.Combine(map, "inhoud-uit.pdf"));
 
         // Een scan openen, herkennen en rechtzetten. Zonder OCR wordt het herkennen

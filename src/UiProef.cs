@@ -6,6 +6,7 @@
  * the exit code comes from those checks.
  */
 using System.Drawing;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 
@@ -136,6 +137,19 @@ static class UiProef
                 weergave.ProefToets(Keys.Delete);
                 assert(!werk.Paginas[0].Opplakken.Contains(vink), "Delete haalt het vinkje weg");
                 f.ProefOpdracht("terug");
+
+                // Strokes drawn over a restored signature image are what the dialog hands back.
+                using (var png = new MemoryStream())
+                {
+                    using (var b = new Bitmap(40, 20)) b.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                    using var hd = new HandtekeningDialoog(new AfbeeldingOpplak { Bytes = png.ToArray() });
+                    const BindingFlags eigen = BindingFlags.NonPublic | BindingFlags.Instance;
+                    var vlak = typeof(HandtekeningDialoog).GetField("_vlak", eigen)!.GetValue(hd);
+                    foreach (var (muis, x) in new[] { ("OnMouseDown", 20), ("OnMouseMove", 90) })
+                        typeof(Control).GetMethod(muis, eigen)!.Invoke(vlak, [new MouseEventArgs(MouseButtons.Left, 1, x, 40, 0)]);
+                    typeof(HandtekeningDialoog).GetMethod("Controleer", eigen)!.Invoke(hd, null);
+                    assert(hd.Uitkomst is HandtekeningOpplak, "getekend over een afbeelding geeft de tekening");
+                }
 
                 // Clicks into a form field, moves the caret to the end and types a suffix. The
                 // later click elsewhere leaves the field, and the saved file must show a field

@@ -24,7 +24,7 @@ public sealed class Weergave : ScrollableControl
     /// document. It then drops the cached bitmaps, returns to fit-to-width, lays out the pages and
     /// scrolls back to the top.
     /// </summary>
-    public Werkstuk? W { set { _w = value; Klaar(); WisCache(); _passend = true; Indelen(); AutoScrollPosition = Point.Empty; Invalidate(); } get => _w; }
+    public Werkstuk? W { set { Klaar(); _w = value; WisCache(); _passend = true; Indelen(); AutoScrollPosition = Point.Empty; Invalidate(); } get => _w; }
     public Gereedschap Gereedschap { get; private set; }
     /// <summary>
     /// Pixels per page unit. The default of 1.3 only lasts until Indelen computes a fit-to-width
@@ -1303,7 +1303,7 @@ public sealed class Weergave : ScrollableControl
                         var punten = lijn.Select(q => new PointF(v.X + q.X * v.Width, v.Y + q.Y * v.Height)).ToArray();
                         // A single-point stroke is drawn as a round dot as wide as the pen.
                         if (punten.Length == 1)
-                            g.FillEllipse(new SolidBrush(m.Kleur), punten[0].X - m.Dikte / 2, punten[0].Y - m.Dikte / 2, m.Dikte, m.Dikte);
+                            using (var kwast = new SolidBrush(m.Kleur)) g.FillEllipse(kwast, punten[0].X - m.Dikte / 2, punten[0].Y - m.Dikte / 2, m.Dikte, m.Dikte);
                         else
                             g.DrawLines(pen, punten);
                     }
