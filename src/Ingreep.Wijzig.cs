@@ -90,7 +90,7 @@ public static partial class Ingreep
    {  var uit = new MemoryStream();
       // Disposing the zlib stream before ToArray flushes its last block and checksum; leaveOpen
       // keeps the memory stream readable.
-      using (var ding = new ZLibStream(uit, CompressionLevel.Optimal, true)) ding.Write(b);
+      using (var zlib = new ZLibStream(uit, CompressionLevel.Optimal, true)) zlib.Write(b);
       return uit.ToArray();
    }
 

@@ -35,10 +35,10 @@ public static partial class Ingreep
      // operation.
      bool tekst = false;
      // Sum of the numbers in a compound argument that come before its first non-empty string.
-     double lead = 0;
+     double voorloop = 0;
      // Offset of the operation's first token, so Begin covers its arguments as well; -1 means no
      // token has been read yet.
-     int opdrA = -1;
+     int opdrachtBegin = -1;
      int i = 0, n = c.Length;
      while (true)
      {  i = Overslaan(c, i);
@@ -52,7 +52,7 @@ public static partial class Ingreep
            soort = 's'; tekst |= t;
         }
         else if (eerste == '<' && i + 1 < n && c[i + 1] == '<')
-        {  i = Samengesteld(c, i, ref tekst, ref lead);
+        {  i = Samengesteld(c, i, ref tekst, ref voorloop);
            soort = '<';
         }
         else if (eerste == '<')
@@ -60,7 +60,7 @@ public static partial class Ingreep
            soort = 's'; tekst |= t;
         }
         else if (eerste == '[')
-        {  i = Samengesteld(c, i, ref tekst, ref lead);
+        {  i = Samengesteld(c, i, ref tekst, ref voorloop);
            soort = '[';
         }
         else if (eerste == '/')
@@ -78,7 +78,7 @@ public static partial class Ingreep
            // parse; every other undelimited token is an operator.
            soort = eerste is (>= (byte)'0' and <= (byte)'9') or (byte)'+' or (byte)'-' or (byte)'.' ? 'n' : 'o';
         }
-        if (opdrA < 0) opdrA = start;
+        if (opdrachtBegin < 0) opdrachtBegin = start;
         if (soort != 'o')
         {  args.Add((start, i, soort)); continue;
         }
@@ -88,9 +88,9 @@ public static partial class Ingreep
         {  args.Add((start, i, 'x')); continue;
         }
         if (naam == "BI") i = Inlinebeeld(c, i);   // de afbeelding staat ín de code, tussen 'BI' en 'EI'
-        lijst.Add(new Opdracht { Naam = naam, Begin = opdrA, Eind = i, Argumenten = args,
-                                 HeeftTekst = tekst, Voorloop = lead });
-        args = new(); opdrA = -1; tekst = false; lead = 0;   // de volgende opdracht krijgt vanzelf een eigen voorloop
+        lijst.Add(new Opdracht { Naam = naam, Begin = opdrachtBegin, Eind = i, Argumenten = args,
+                                 HeeftTekst = tekst, Voorloop = voorloop });
+        args = new(); opdrachtBegin = -1; tekst = false; voorloop = 0;   // de volgende opdracht krijgt vanzelf een eigen voorloop
      }
      return lijst;
    }
