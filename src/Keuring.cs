@@ -26,41 +26,41 @@ internal static class Keuring {
         // file runs.
         var alleen = kies == null ? null : kies.Split(',').Select(int.Parse).ToHashSet();
         Directory.CreateDirectory(uit);
-        var tel = new SortedDictionary<string, int>();
+        var tellingen = new SortedDictionary<string, int>();
         // GetValueOrDefault gives 0 for an unseen label, so the first call for a label stores 1.
-        void Ut(string s) => tel[s] = tel.GetValueOrDefault(s) + 1;
-        var slechtNog = new StringBuilder();
+        void Tel(string s) => tellingen[s] = tellingen.GetValueOrDefault(s) + 1;
+        var verslag = new StringBuilder();
         // The list is built once so that a file's number is its position here, which depends on
         // folder and enumeration order.
         List<string> bestanden = mappen.SelectMany(m =>
             Directory.EnumerateFiles(m, "*.pdf", new EnumerationOptions{RecurseSubdirectories = true, IgnoreInaccessible = true})).ToList();
-        for (int aantal = 0; aantal < bestanden.Count; aantal++) {
+        for (int nr = 0; nr < bestanden.Count; nr++) {
             // With no selection the expression is null rather than false, so the file is
             // processed.
-            if (alleen?.Contains(aantal) == false) continue;
+            if (alleen?.Contains(nr) == false) continue;
             // Seeding with the file number makes the same file number pick the same lines on every
             // run over the same list.
-            var kans = new Random(aantal);
+            var kans = new Random(nr);
             byte[] bron;
             try {
-                bron = File.ReadAllBytes(bestanden[aantal]);
-                if (bron.Length > 20_000_000) { Ut("bestand te groot"); continue; }
+                bron = File.ReadAllBytes(bestanden[nr]);
+                if (bron.Length > 20_000_000) { Tel("bestand te groot"); continue; }
                 using var schoon = PdfDoc.Open(bron, null);
                 // From here on, bron holds the re-saved bytes rather than the file as read.
                 bron = schoon.Bewaar();
-            } catch (Exception e) { Ut("openen: " + e.Message); continue; }
+            } catch (Exception e) { Tel("openen: " + e.Message); continue; }
             using var doc = PdfDoc.Open(bron, null);
             PaginaInhoud pagina;
             try { pagina = new PaginaInhoud(doc, 0); }
-            catch (Exception e) { Ut("inhoud: " + e.Message); continue; }
+            catch (Exception e) { Tel("inhoud: " + e.Message); continue; }
             if (pagina.Scan) {
-                Ut(pagina.Herkend ? "pagina: scan met herkende tekst" : "pagina: scan");
-                try { Scan(bron, aantal, uit, Ut, slechtNog); } catch (Exception e) {
-                    Ut("scan: FOUT, " + e.Message); slechtNog.AppendLine($"{aantal} scan: {e}"); }
+                Tel(pagina.Herkend ? "pagina: scan met herkende tekst" : "pagina: scan");
+                try { Scan(bron, nr, uit, Tel, verslag); } catch (Exception e) {
+                    Tel("scan: FOUT, " + e.Message); verslag.AppendLine($"{nr} scan: {e}"); }
                 continue;
             }
-            if (pagina.Regels.Count == 0) { Ut("pagina: geen tekst"); continue; }
-            Ut("pagina: tekst");
+            if (pagina.Regels.Count == 0) { Tel("pagina: geen tekst"); continue; }
+            Tel("pagina: tekst");
             // For example, "alpha beta" becomes "alpha alpha beta", and "abcdefg" becomes "abc" +
             // "Qx€é7" + "defg"; an empty line gives just the inserted letters.
             foreach (var proef in new (string, Func<string, string>)[] {
@@ -76,30 +76,30 @@ internal static class Keuring {
                     // Every edit starts from bron, not from the previous edit's result, so the
                     // edits are independent.
                     byte[] na = Tekstbewerking.Vervang(bron, 0, [(doel.Nummer, nieuw)]);
-                    Ut(proef.Item1 + ": goed");
+                    Tel(proef.Item1 + ": goed");
                     // Deletion is not re-read, because an empty string is contained in any line
                     // and would always match.
                     if (proef.Item1 != "weg") {
                         using var terug = PdfDoc.Open(na, null);
                         // Spaces are stripped on both sides, so a line that is only split
                         // differently by spaces still counts as one line.
-                        Ut(proef.Item1 + ": daarna " + (new PaginaInhoud(terug, 0).Regels.Any(x => jj(x.Tekst).Contains(jj(nieuw))) ? "weer een regel" : "in delen"));
+                        Tel(proef.Item1 + ": daarna " + (new PaginaInhoud(terug, 0).Regels.Any(x => ZonderSpaties(x.Tekst).Contains(ZonderSpaties(nieuw))) ? "weer een regel" : "in delen"));
                     }
                     // With rest 5, files 5, 17, 29 and so on get images; with KEURING set, every
                     // selected file does.
-                    if (aantal % 12 == rest || alleen != null) Plaatje(doc, na, doel.Vak, Path.Combine(uit, $"{aantal:000}-{proef.Item1}.png"));
+                    if (nr % 12 == rest || alleen != null) Plaatje(doc, na, doel.Vak, Path.Combine(uit, $"{nr:000}-{proef.Item1}.png"));
                 } catch (Exception e) {
                     // NotSupportedException counts as refused, and its stack trace is left out of
                     // the failure block.
-                    Ut(proef.Item1 + ": " + (e is NotSupportedException ? "geweigerd, " : "FOUT, ") + e.Message);
-                    slechtNog.AppendLine($"{aantal} {proef.Item1}: {e.InnerException?.Message ?? e.Message} {(e is NotSupportedException ? "" : e.StackTrace)}");
+                    Tel(proef.Item1 + ": " + (e is NotSupportedException ? "geweigerd, " : "FOUT, ") + e.Message);
+                    verslag.AppendLine($"{nr} {proef.Item1}: {e.InnerException?.Message ?? e.Message} {(e is NotSupportedException ? "" : e.StackTrace)}");
                 }
             }
         }
         string overzicht = Path.Combine(uit, "keuring.txt");
         // Each count is right-aligned in five characters and labels come out sorted; the failure
         // block follows after a blank line.
-        File.WriteAllText(overzicht, string.Join("\n", tel.Select(t => $"{t.Value,5}  {t.Key}")) + "\n\n" + slechtNog);
+        File.WriteAllText(overzicht, string.Join("\n", tellingen.Select(t => $"{t.Value,5}  {t.Key}")) + "\n\n" + verslag);
         return 0;
     }
 
@@ -138,12 +138,12 @@ internal static class Keuring {
     // Voor en na onder elkaar, bijgesneden rond de bewerkte regel, zodat je kunt
     // zien wat er in de tekst veranderd is, niet een veel te ruim stuk van de pagina.
     static void Plaatje(PdfDoc voor, byte[] na, RectangleF vak, string pad) {
-        using var beide = PdfDoc.Open(na, null);
+        using var naDoc = PdfDoc.Open(na, null);
         var maat = voor.Maat(0);
         var zoom = 2.5f;
         // Both pages are rendered at the original page's size, so one crop rectangle fits both.
         using var a = voor.Teken(0, (int)(maat.Width * zoom), (int)(maat.Height * zoom), true, true);
-        using var b = beide.Teken(0, (int)(maat.Width * zoom), (int)(maat.Height * zoom), true, true);
+        using var b = naDoc.Teken(0, (int)(maat.Width * zoom), (int)(maat.Height * zoom), true, true);
         // The crop starts 20 units left of and above the line and adds 40 units to its height, all
         // times 2.5. For example, y=100 and height 12 give y=200 and 130 pixels.
         var gebied = Rectangle.Intersect(
@@ -152,13 +152,13 @@ internal static class Keuring {
         if (gebied.Height > 260) gebied.Height = 260;
         // The red background shows as the 6-pixel strip between the crops and beside any crop
         // narrower than 900.
-        using var wit = new Bitmap(900, gebied.Height * 2 + 6, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        using (var g = Graphics.FromImage(wit)) { g.Clear(Color.Red);
+        using var onderElkaar = new Bitmap(900, gebied.Height * 2 + 6, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        using (var g = Graphics.FromImage(onderElkaar)) { g.Clear(Color.Red);
             g.DrawImage(a, new Rectangle(0, 0, gebied.Width, gebied.Height), gebied, GraphicsUnit.Pixel);
             g.DrawImage(b, new Rectangle(0, gebied.Height + 6, gebied.Width, gebied.Height), gebied, GraphicsUnit.Pixel); }
-        wit.Save(pad);
+        onderElkaar.Save(pad);
     }
 
     // Tekst zonder spaties, om regels voor en na het bewerken te vergelijken.
-    internal static string jj(string t) => t.Replace(" ", "");
+    internal static string ZonderSpaties(string t) => t.Replace(" ", "");
 }

@@ -203,8 +203,8 @@ internal static class Program
                 f.Open(bestanden.ToArray());
 
             // Null when no document is open; then every option below is skipped.
-            var g = f.ProefWerkstuk;
-            if (g is null)
+            var werk = f.ProefWerkstuk;
+            if (werk is null)
                 return;
 
             if (Optie("--zoom") is { } zoom)
@@ -219,21 +219,21 @@ internal static class Program
                     Tekst = "Jan de Vries", Grootte = 11,
                     Vak = new RectangleF(158, 313, 0, 0) };
                 tekstopplak.Meet();
-                g.Paginas[0].Opplakken.Add(tekstopplak);
+                werk.Paginas[0].Opplakken.Add(tekstopplak);
 
                 var plaats = new TekstOpplak {
                     Tekst = "Utrecht, 6 december 2026", Grootte = 11,
                     Vak = new RectangleF(158, 369, 0, 0) };
                 plaats.Meet();
-                g.Paginas[0].Opplakken.Add(plaats);
+                werk.Paginas[0].Opplakken.Add(plaats);
 
                 // All sample overlays go to the first page, whatever --pagina says.
-                g.Paginas[0].Opplakken.Add(new MarkOpplak {
+                werk.Paginas[0].Opplakken.Add(new MarkOpplak {
                     Soort = Markering.Vink, Vak = new RectangleF(73.5f, 418, 10, 10) });
 
                 // Lijnen holds two strokes, one of 17 points and one of 3, all coordinates between
                 // 0 and 1.
-                g.Paginas[0].Opplakken.Add(new HandtekeningOpplak {
+                werk.Paginas[0].Opplakken.Add(new HandtekeningOpplak {
                     Vak = new RectangleF(345, 556, 150, 52),
                     Lijnen = [new[] { new PointF(0.04f, 0.62f), new PointF(0.09f, 0.3f), new PointF(0.13f, 0.12f),
                                      new PointF(0.16f, 0.4f), new PointF(0.18f, 0.85f), new PointF(0.22f, 0.55f),
@@ -261,10 +261,10 @@ internal static class Program
         // applied; inhoud is taken before the search is awaited.
         f.Shown += async (_, _) =>
         {
-            var g = f.ProefWerkstuk;
-            if (g is null)
+            var werk = f.ProefWerkstuk;
+            if (werk is null)
                 return;
-            PaginaInhoud inhoud = g.Inhoud(f.ProefWeergave.Huidig);
+            PaginaInhoud inhoud = werk.Inhoud(f.ProefWeergave.Huidig);
 
             if (Optie("--zoek") is { } zoek)
                 await f.ProefZoek(zoek);
@@ -370,7 +370,7 @@ internal static class Setup
         {
             // solo is false when another process already holds this named mutex; only an update
             // stops then, while a silent install goes on.
-            using var the = new Mutex(true, "PDF-bijwerken", out bool solo);
+            using var slot = new Mutex(true, "PDF-bijwerken", out bool solo);
             if (bijwerken && !solo)
                 return 0;    // er loopt al een bijwerking van PDF
             // Keeps the current desktop shortcut setting and waits 30 s for an update or 5 s for a
@@ -479,8 +479,8 @@ internal sealed class SetupForm : Dialoog
                 Dialoog.Vraag(this, Text, "PDF is nog open. Afsluiten en doorgaan?",
                     ["Afsluiten", "Annuleren"]) == 0)
             {
-                foreach (var pdfP in Installatie.RunningInstances())
-                    try { pdfP.Kill(); pdfP.WaitForExit(5000); } catch { }
+                foreach (var proces in Installatie.RunningInstances())
+                    try { proces.Kill(); proces.WaitForExit(5000); } catch { }
                 uitkomst = ExitCode = Setup.Run(desktop.Aan, 1, out tekst);
             }
             // On failure the form stays open, OK is enabled again and ExitCode keeps the failure
