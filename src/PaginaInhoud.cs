@@ -90,7 +90,7 @@ public sealed class PaginaInhoud
                 if (o == IntPtr.Zero) continue;
                 if (!stukken.TryGetValue(o, out int p))
                 {
-                    float g; Native.FPDFTextObj_GetFontSize(o, out g);
+                    Native.FPDFTextObj_GetFontSize(o, out float g);
                     Native.FPDFText_GetMatrix(tp, i, out var tm);
                     Native.FPDFPageObj_GetMatrix(o, out var om);
                     // Pieces are created in the order their first character appears, and each
@@ -117,11 +117,11 @@ public sealed class PaginaInhoud
         {
             // Lines made of invisible-mode text (render mode 3) get no Regel, although their
             // characters stay in Tekst.
-            if (Stukken[Tekens[van].Stuk].Modus == 3) continue;
+            if (Stukken[Tekens[van].Stuk].Modus == Native.RENDER_INVISIBLE) continue;
             var vak = RectangleF.Empty;
             for (int i = van; i < tot; i++)
-                if (Tekens[i].Stuk >= 0 && Tekens[i].Vak is { Width: > 0, Height: > 0 } tv)
-                    vak = vak.IsEmpty ? Tekens[i].Vak : RectangleF.Union(vak, Tekens[i].Vak);
+                if (Tekens[i].Stuk >= 0 && Tekens[i].Vak is { Width: > 0, Height: > 0 } tekenVak)
+                    vak = vak.IsEmpty ? tekenVak : RectangleF.Union(vak, tekenVak);
             Regels.Add(new() { Nummer = Regels.Count, Van = van, Tot = tot, Vak = vak, Eerste = Stukken[Tekens[van].Stuk],
                 Tekst = Tekst[van..tot] });
         }
@@ -212,7 +212,7 @@ public sealed class PaginaInhoud
                     int k = kand.FindIndex(j => Tekens[j].Stuk != t.Stuk
                         && Math.Abs(Tekens[j].X - t.X) <= ruim && Math.Abs(Tekens[j].Y - t.Y) <= ruim
                         && Math.Abs(Stukken[Tekens[j].Stuk].Hoogte - s.Hoogte) < .05 * s.Hoogte   // even groot
-                        && (s.Modus == 3 || Stukken[Tekens[j].Stuk].Modus != 3));                 // een zichtbare letter is geen kopie van een onzichtbare
+                        && (s.Modus == Native.RENDER_INVISIBLE || Stukken[Tekens[j].Stuk].Modus != Native.RENDER_INVISIBLE));                 // een zichtbare letter is geen kopie van een onzichtbare
                     match = k >= 0 ? kand[k] : -1;
                 }
             if (match >= 0) onder[i] = match;
@@ -305,7 +305,7 @@ public sealed class PaginaInhoud
     {
         var a = Tekens[i]; var b = Tekens[j];
         var sa = Stukken[a.Stuk]; var sb = Stukken[b.Stuk];
-        if ((sa.Modus == 3) != (sb.Modus == 3)) return null;
+        if ((sa.Modus == Native.RENDER_INVISIBLE) != (sb.Modus == Native.RENDER_INVISIBLE)) return null;
         double hoogte = Math.Max(0.5, sb.Hoogte);
         // Unit vector of a's writing direction, taken from the first column of its matrix divided
         // by its scale.
@@ -548,7 +548,7 @@ public sealed class PaginaInhoud
             return n > 1 ? Encoding.UTF8.GetString(buf, 0, Math.Min(n, 256) - 1) : "";
         }
     }
-    private bool Zichtbaar(Teken c) => c.Stuk >= 0 && Stukken[c.Stuk].Modus != 3 && !char.IsWhiteSpace(c.C);                  // zichtbare letter, geen witruimte
+    private bool Zichtbaar(Teken c) => c.Stuk >= 0 && Stukken[c.Stuk].Modus != Native.RENDER_INVISIBLE && !char.IsWhiteSpace(c.C);                  // zichtbare letter, geen witruimte
 
     /// <summary>
     /// Returns all zeros when PDFium cannot give the bounds.

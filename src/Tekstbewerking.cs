@@ -90,10 +90,10 @@ public static class Tekstbewerking
 		if (d1.Aantal != d2.Aantal || Math.Abs(d1.Maat(pagina).Width - d2.Maat(pagina).Width) +
 			Math.Abs(d1.Maat(pagina).Height - d2.Maat(pagina).Height) > 0.1)
 			throw new NotSupportedException(NietGelukt, new Exception("maat anders"));
-		var v1 = Verschil(d1, d2, pagina, vrij);
+		var verschil = Verschil(d1, d2, pagina, vrij);
 		// Up to 40 differing pixels are tolerated; the inner exception carries the count.
-		if (v1 > 40)
-			throw new NotSupportedException(NietGelukt, new Exception($"beeld anders: {v1} pixels"));
+		if (verschil > 40)
+			throw new NotSupportedException(NietGelukt, new Exception($"beeld anders: {verschil} pixels"));
 	}
 
 	/// <summary>Hoeveel punten er tussen twee afdrukken verschillen;
@@ -108,11 +108,11 @@ public static class Tekstbewerking
 		var b = Math.Max(1, (int)(m.Width * per));
 		var h = Math.Max(1, (int)(m.Height * per));
 		var aantal = 0;
-		using (var pl = d1.Teken(pagina, b, h, true, true))
-		using (var nu = d2.Teken(pagina, b, h, true, true))
+		using (var voor = d1.Teken(pagina, b, h, true, true))
+		using (var na = d2.Teken(pagina, b, h, true, true))
 		{
 			// De vrij te laten gebieden worden op beide afdrukken wit geverfd voordat er wordt geteld.
-			foreach (var beeld in new[] { pl, nu })
+			foreach (var beeld in new[] { voor, na })
 			{
 				using var g = Graphics.FromImage(beeld);
 				foreach (var r in vrij)
@@ -121,17 +121,17 @@ public static class Tekstbewerking
 			var door = new Rectangle(0, 0, b, h);
 			// With 32bppRgb each pixel is 4 bytes; only bytes 0 to 2 are compared, so the fourth
 			// byte never counts.
-			var bd = pl.LockBits(door, ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
-			var nd = nu.LockBits(door, ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
+			var voorData = voor.LockBits(door, ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
+			var naData = na.LockBits(door, ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
 			for (var y = 0; y < h; y++)
 			{
-				var a = (byte*)bd.Scan0 + y * bd.Stride;
-				var b2 = (byte*)nd.Scan0 + y * nd.Stride;
-				for (var x = 0; x < b; x++, a += 4, b2 += 4)
-					if (Math.Abs(a[0] - b2[0]) > 40 || Math.Abs(a[1] - b2[1]) > 40 || Math.Abs(a[2] - b2[2]) > 40)
+				var rijVoor = (byte*)voorData.Scan0 + y * voorData.Stride;
+				var rijNa = (byte*)naData.Scan0 + y * naData.Stride;
+				for (var x = 0; x < b; x++, rijVoor += 4, rijNa += 4)
+					if (Math.Abs(rijVoor[0] - rijNa[0]) > 40 || Math.Abs(rijVoor[1] - rijNa[1]) > 40 || Math.Abs(rijVoor[2] - rijNa[2]) > 40)
 						aantal++;
 			}
-			pl.UnlockBits(bd); nu.UnlockBits(nd);
+			voor.UnlockBits(voorData); na.UnlockBits(naData);
 		}
 		return aantal;
 	}
@@ -289,7 +289,7 @@ public static class Tekstbewerking
 			var stukStaat = s[voor < midden ? voor : links == voor ? links : voor - 1];
 			for (var i = voor; i < nieuw.Length - erachter; i++)
 				uit.Add((nieuw[i] == '\u00a0' ? ' ' : nieuw[i], stukStaat, -1));
-			var nwvAf = uit.Count; // vanaf hier volgen de oorspronkelijke tekens achter de nieuwe tekst
+			var naNieuw = uit.Count; // vanaf hier volgen de oorspronkelijke tekens achter de nieuwe tekst
 			for (var i = midden; i <= grens; i++) uit.Add((oud[i], s[i], r.Van + i));
 
 			// Every character that will be drawn, including those redrawn outside the line, so
@@ -303,11 +303,11 @@ public static class Tekstbewerking
 			var bekend = false;
 			for (var i = 0; i < uit.Count; i++)
 			{
-				var (tekenNwv, delen, origNwv) = uit[i];
-				var oorspronkelijk = origNwv >= 0 && p.Tekens[origNwv].Stuk >= 0;
+				var (teken, stukNr, bronTeken) = uit[i];
+				var oorspronkelijk = bronTeken >= 0 && p.Tekens[bronTeken].Stuk >= 0;
 				// Before the new text, each original character snaps to its own old position; new
 				// characters continue from the advance of the previous one.
-				if (i < nwvAf) { if (oorspronkelijk) langs = Langs(origNwv); }
+				if (i < naNieuw) { if (oorspronkelijk) langs = Langs(bronTeken); }
 				else if (oorspronkelijk)
 				{
 					if (!bekend)
@@ -315,30 +315,30 @@ public static class Tekstbewerking
 						// The first kept character after the new text fixes the shift, e.g.
 						// writing reached 120 and it used to sit at 115, so it and every later one
 						// move by 5.
-						vaste = langs - Langs(origNwv);
+						vaste = langs - Langs(bronTeken);
 						bekend = true;
 					}
-					langs = Langs(origNwv) + vaste;
+					langs = Langs(bronTeken) + vaste;
 				}
-				if (tekenNwv == ' ')
+				if (teken == ' ')
 				{
 					// Spaces are not drawn as objects; they only advance the position.
-					langs += Spatie(r, delen, letter[(delen, tekenNwv)]);
+					langs += Spatie(r, stukNr, letter[(stukNr, teken)]);
 					continue;
 				}
-				var (letterNu, vast) = letter[(delen, tekenNwv)];
-				var extra = Wijd(r, delen);
+				var (letterNu, vast) = letter[(stukNr, teken)];
+				var extra = Wijd(r, stukNr);
 				var einde = i + 1;
 				if (extra == 0) // zonder wijding mag een hele reeks letters tegelijk
-					while (einde < uit.Count && einde != nwvAf && uit[einde].C is not ' ' &&
-						uit[einde].Stuk == delen && letter[(uit[einde].Stuk, uit[einde].C)].Letter == letterNu) einde++;
+					while (einde < uit.Count && einde != naNieuw && uit[einde].C is not ' ' &&
+						uit[einde].Stuk == stukNr && letter[(uit[einde].Stuk, uit[einde].C)].Letter == letterNu) einde++;
 				var reeks = new string(uit.GetRange(i, einde - i).Select(l => l.C).ToArray());
 				// Een aansluitende spatie krijgt hetzelfde lettertype (zelfde glyfmetriek).
 				var tekst = einde < uit.Count && uit[einde].C == ' ' && vast ? reeks + " " : reeks;
-				Zet(delen, letterNu, tekst, langs);
+				Zet(stukNr, letterNu, tekst, langs);
 				// With tracking, each character is a separate object and the tracking is added
 				// after every glyph.
-				foreach (var c in reeks) langs += Glyph(letterNu, c, p.Stukken[delen]) + extra;
+				foreach (var c in reeks) langs += Glyph(letterNu, c, p.Stukken[stukNr]) + extra;
 				i = einde - 1;
 			}
 
@@ -352,27 +352,27 @@ public static class Tekstbewerking
 				}
 
 			// Hoeveel de rest van de regel na de grens moet opschuiven.
-			var vervolgAlt = r.Van + grens + 1;
-			while (vervolgAlt < r.Tot && p.Tekens[vervolgAlt].Stuk < 0) vervolgAlt++; // het eerste teken na de grens met een eigen stuk
-			if (!bekend && vervolgAlt < r.Tot)
+			var naGrens = r.Van + grens + 1;
+			while (naGrens < r.Tot && p.Tekens[naGrens].Stuk < 0) naGrens++; // het eerste teken na de grens met een eigen stuk
+			if (!bekend && naGrens < r.Tot)
 			{
 				// Zonder oorspronkelijke tekens na de nieuwe tekst volgt de verschuiving uit de afstand
 				// tussen het laatste teken voor de grens en het volgende.
-				var vorigeAlt = r.Van + grens;
-				while (vorigeAlt > r.Van && (p.Tekens[vorigeAlt].Stuk < 0 || p.Tekens[vorigeAlt].C == ' ')) vorigeAlt--;
-				var st = p.Stukken[p.Tekens[vorigeAlt].Stuk];
-				var verschil = Langs(vervolgAlt) - Langs(vorigeAlt) - Glyph(st.Letter, p.Tekens[vorigeAlt].C, st);
+				var voorGrens = r.Van + grens;
+				while (voorGrens > r.Van && (p.Tekens[voorGrens].Stuk < 0 || p.Tekens[voorGrens].C == ' ')) voorGrens--;
+				var st = p.Stukken[p.Tekens[voorGrens].Stuk];
+				var verschil = Langs(naGrens) - Langs(voorGrens) - Glyph(st.Letter, p.Tekens[voorGrens].C, st);
 				// The old gap after the glyph is kept, e.g. glyph at 95 of width 5 and next at 103
 				// gives 3; writing ended at 110, so the shift is 110 + 3 - 103 = 10. After a
 				// trailing space, the next character starts exactly where writing stopped.
-				vaste = uit.Count == 0 || uit[^1].C == ' ' ? langs - Langs(vervolgAlt) : langs + verschil - Langs(vervolgAlt);
+				vaste = uit.Count == 0 || uit[^1].C == ' ' ? langs - Langs(naGrens) : langs + verschil - Langs(naGrens);
 			}
 			foreach (var origineel in raak) // de geraakte stukken verdwijnen, met al hun lagen
-				foreach (var s2 in Lagen(origineel)) Ingrepen.Add(Maak(s2, true, 0));
+				foreach (var laag in Lagen(origineel)) Ingrepen.Add(Maak(laag, true, 0));
 			var vervolg = s.Skip(grens + 1).Where(x => !raak.Contains(x)).ToHashSet(); // de stukken na de grens die niet geraakt zijn
 			// Shifts below 0.01 units are ignored and nothing moves.
 			if (Math.Abs(vaste) > 0.01) // de tekens ervoor blijven staan, die erna schuiven op
-				foreach (var s2 in vervolg) foreach (var o in Lagen(s2)) Ingrepen.Add(Maak(o, false, vaste));
+				foreach (var volgend in vervolg) foreach (var o in Lagen(volgend)) Ingrepen.Add(Maak(o, false, vaste));
 			if (p.Verstrengeld.Overlaps(raak) || (Math.Abs(vaste) > 0.01 && p.Verstrengeld.Overlaps(vervolg)))
 				throw new NotSupportedException(NietGelukt, new Exception("deels dubbele tekst"));
 			// Een stuk dat bij twee woordbeelden hoort, moet het geheel aangedaan zijn of geheel stilstaan.
@@ -383,7 +383,7 @@ public static class Tekstbewerking
 				if (!_overheen.Add(gedeeld)) continue;
 				// A shared piece moves only when all of its owners move; otherwise, once it is
 				// touched or one of its owners moves, it is removed.
-				foreach (var s2 in Lagen(gedeeld)) Ingrepen.Add(van.IsSubsetOf(vervolg) ? Maak(s2, false, vaste) : Maak(s2, true, 0));
+				foreach (var laag in Lagen(gedeeld)) Ingrepen.Add(van.IsSubsetOf(vervolg) ? Maak(laag, false, vaste) : Maak(laag, true, 0));
 			}
 			// Wat bij het nakijken terug moet komen: de nieuwe tekst op de uitlijnlijn van de regel, tussen begin en einde.
 			_verwacht.Add((new string(uit.Select(l => l.C).Where(c => !char.IsWhiteSpace(c)).ToArray()), _ux, _uy,
@@ -392,8 +392,8 @@ public static class Tekstbewerking
 			var (bx0, by0) = PdfDoc.NaarBeeld(doc.Omrekening(pagina), 0, 0);
 			// Zero when the line got shorter, so the free area only grows to the right as the line
 			// grows longer.
-			var overl = Math.Max(0, Math.Max(langs, Langs(r.Tot - 1) + vaste) - Langs(r.Tot - 1)); // punten over het einde heen
-			var (bx1, by1) = PdfDoc.NaarBeeld(doc.Omrekening(pagina), overl * _ux, overl * _uy);
+			var overloop = Math.Max(0, Math.Max(langs, Langs(r.Tot - 1) + vaste) - Langs(r.Tot - 1)); // punten over het einde heen
+			var (bx1, by1) = PdfDoc.NaarBeeld(doc.Omrekening(pagina), overloop * _ux, overloop * _uy);
 			var ver = r.Vak;
 			ver.Offset((float)(bx1 - bx0), (float)(by1 - by0));
 			var marge = (float)stuk.Hoogte * 0.4f; // ook een stukje rondom, want net buiten de tekens vertoont het maskeren de laatste pixels
@@ -443,20 +443,20 @@ public static class Tekstbewerking
 						throw new NotSupportedException("Geen enkel lettertype op deze pc heeft al deze tekens.");
 					nint nieuw;
 					fixed (byte* b = lettertype)
-						nieuw = FPDFText_LoadFont(doc.Handle, b, (uint)lettertype.Length, 2, 1); // TrueType, met CID
+						nieuw = FPDFText_LoadFont(doc.Handle, b, (uint)lettertype.Length, FPDF_FONT_TRUETYPE, 1); // met CID
 					if (nieuw == 0) throw new NotSupportedException("Het vervangende lettertype kon niet worden geladen.");
 					// Closed in Vervang's finally once the page is saved.
 					Geladen.Add(nieuw);
 					eigen = (nieuw, true);
 					if (alles) mis = nodig;
 				}
-				foreach (var delen in groep.Select(l => l.Stuk).Distinct())
+				foreach (var stukNr in groep.Select(l => l.Stuk).Distinct())
 				{
 					foreach (var c in nodig)
-						uit[(delen, c)] = mis.Contains(c) ? eigen : (letter, alleen);
+						uit[(stukNr, c)] = mis.Contains(c) ? eigen : (letter, alleen);
 					// Space uses the substitute font only when every needed character does, so a
 					// space does not split runs in the original font.
-					uit[(delen, ' ')] = mis.Count == nodig.Count ? eigen : (letter, alleen);
+					uit[(stukNr, ' ')] = mis.Count == nodig.Count ? eigen : (letter, alleen);
 				}
 			}
 			return uit;
@@ -518,30 +518,30 @@ public static class Tekstbewerking
 		{
 			// A piece with no known object position cannot be changed, so the edit is refused.
 			if (!p.Plekken.TryGetValue(st.Object, out var plek)) throw new NotSupportedException(NietGelukt);
-			double schuif2 = 0, hoogte = 1; // verschuiving van het volgende object en de verhouding van de lettergroottes
-			var regel = p.PerNiveau[plek.Niveau];
-			var s2 = plek.Nummer + 1;
-			if (weg && s2 < regel.Count)
+			double volgendeSchuif = 0, hoogte = 1; // verschuiving van het volgende object en de verhouding van de lettergroottes
+			var objecten = p.PerNiveau[plek.Niveau];
+			var volgende = plek.Nummer + 1;
+			if (weg && volgende < objecten.Count)
 			{
-				_ = FPDFPageObj_GetMatrix(regel[s2], out var m); // de plaats van het volgende object terugrekenen
-				_ = FPDFTextObj_GetFontSize(regel[s2], out var grootte2);
+				_ = FPDFPageObj_GetMatrix(objecten[volgende], out var m); // de plaats van het volgende object terugrekenen
+				_ = FPDFTextObj_GetFontSize(objecten[volgende], out var volgendeGrootte);
 				var lengte = (double)st.Eigen.A * st.Eigen.A + (double)st.Eigen.B * st.Eigen.B;
 				// The next object's offset, projected on this piece's own direction and expressed
 				// in thousandths of text space, together with the ratio of font sizes, are passed
 				// along with a removal.
-				schuif2 = ((m.E - st.Eigen.E) * st.Eigen.A + (m.F - st.Eigen.F) * st.Eigen.B) / lengte / st.Grootte * 1000;
-				hoogte = grootte2 / st.Grootte;
+				volgendeSchuif = ((m.E - st.Eigen.E) * st.Eigen.A + (m.F - st.Eigen.F) * st.Eigen.B) / lengte / st.Grootte * 1000;
+				hoogte = volgendeGrootte / st.Grootte;
 			}
 			// The page-unit shift becomes thousandths of text space, e.g. 5 units at size 10 and
 			// scale 1 gives 500.
-			return new(plek, weg, schuif / (st.Grootte * st.Schaal) * 1000, schuif2, hoogte);
+			return new(plek, weg, schuif / (st.Grootte * st.Schaal) * 1000, volgendeSchuif, hoogte);
 		}
 
 		private void Zet(int s, nint letter, string tekst, double langs)
 		{
-			var delen = p.Stukken[s];
-			foreach (var s2 in Lagen(s))
-				Zet(s2, letter, tekst, langs + Langs((double)(s2.M.E - delen.M.E), (double)(s2.M.F - delen.M.F)));
+			var stuk = p.Stukken[s];
+			foreach (var laag in Lagen(s))
+				Zet(laag, letter, tekst, langs + Langs(laag.M.E - stuk.M.E, laag.M.F - stuk.M.F));
 		}
 		/// <summary>Nieuwe tekens als tekstobject op <paramref name="langs"/> punten langs de uitlijnlijn, met de opmaak van het stuk.</summary>
 		private void Zet(Stuk st, nint letter, string tekst, double langs)
@@ -556,7 +556,7 @@ public static class Tekstbewerking
 			if (FPDFPageObj_GetFillColor(st.Object, out var r, out var gr, out var b, out var a) != 0)
 				FPDFPageObj_SetFillColor(obj, r, gr, b, a);
 			// PDF render modes 3 (invisible) and 7 (clip only) both become plain invisible text.
-			if (st.Modus is 3 or 7) FPDFTextObj_SetTextRenderMode(obj, 3); // onzichtbaar
+			if (st.Modus is 3 or 7) FPDFTextObj_SetTextRenderMode(obj, RENDER_INVISIBLE);
 			// Bij omlijnde tekst gaan ook de lijnkleur en -breedte mee.
 			if (st.Modus is 1 or 2)
 			{
