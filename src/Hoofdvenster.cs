@@ -137,7 +137,7 @@ public sealed class Hoofdvenster : Form
         _mini.Aantal = () => _w?.Aantal ?? 0;
         _mini.Maat = i => _w!.Doc.Maat(i);
         _mini.Teken = TekenMiniatuur;
-        _mini.Gekozen1 += i => _weergave.NaarPagina(i);
+        _mini.PaginaGekozen += i => _weergave.NaarPagina(i);
         // Drag-reordering inside the thumbnails: Verplaats returns the new indexes of the moved
         // pages, which become the selection, and the view jumps to the first of them.
         _mini.Verplaatsen += (lijst, plek) => Doe(() =>
@@ -889,8 +889,8 @@ public sealed class Hoofdvenster : Form
         if (s.Count == 1) return $"pagina {s[0] + 1}";
         if (s.Count == s[^1] - s[0] + 1 && s.SequenceEqual(lijst))
             return $"pagina {s[0] + 1}-{s[^1] + 1}";
-        string hoog = string.Join(", ", lijst.Take(6).Select(i => i + 1));
-        return "pagina " + (lijst.Count > 6 ? hoog + " enz" : hoog);
+        string opgesomd = string.Join(", ", lijst.Take(6).Select(i => i + 1));
+        return "pagina " + (lijst.Count > 6 ? opgesomd + " enz" : opgesomd);
     }
 
     /// <summary>
@@ -1010,8 +1010,8 @@ public sealed class Hoofdvenster : Form
         try
         {
             Cursor = Cursors.WaitCursor;
-            var pagina = dlg.AlleenGekozen && gekozen.Count > 0 ? gekozen : Enumerable.Range(0, _w.Aantal).ToList();
-            var geslaagd = Bewerkingen.NaarAfbeeldingen(_w.Bytes(), pagina, dlg.Dpi, dlg.Jpeg, map.SelectedPath, _w.Naam);
+            var paginas = dlg.AlleenGekozen && gekozen.Count > 0 ? gekozen : Enumerable.Range(0, _w.Aantal).ToList();
+            var geslaagd = Bewerkingen.NaarAfbeeldingen(_w.Bytes(), paginas, dlg.Dpi, dlg.Jpeg, map.SelectedPath, _w.Naam);
             Cursor = Cursors.Default;
             // One file is named, several are counted, and Explorer can open on the first file.
             Gelukt(geslaagd.Count == 1 ? $"{Path.GetFileName(geslaagd[0])} opgeslagen." : $"{geslaagd.Count} afbeeldingen opgeslagen in {map.SelectedPath}.", geslaagd[0]);
@@ -1468,8 +1468,7 @@ public sealed class Hoofdvenster : Form
         if (DateTime.Now - inst.LaatsteUpdateCheck < TimeSpan.FromHours(20)) return;
         try
         {
-            var r = await Updater.CheckAsync();
-            _update = r;
+            _update = await Updater.CheckAsync();
             inst.LaatsteUpdateCheck = DateTime.Now;
             inst.Bewaar();
             StatusBijwerken();

@@ -38,7 +38,7 @@ public sealed class Miniaturen : ScrollableControl
     /// Raised with the clicked or keyed page after the selection changes; right clicks and Ctrl+A
     /// do not raise it.
     /// </summary>
-    public event Action<int>? Gekozen1;
+    public event Action<int>? PaginaGekozen;
     /// <summary>
     /// Gets the dragged indices and an insertion index from 0 to the page count, where the count
     /// means after the last page.
@@ -256,7 +256,7 @@ public sealed class Miniaturen : ScrollableControl
         }
         Huidig = i;
         Invalidate();
-        Gekozen1?.Invoke(i);
+        PaginaGekozen?.Invoke(i);
         base.OnMouseDown(e);
     }
 
@@ -356,7 +356,7 @@ public sealed class Miniaturen : ScrollableControl
             // Shift adds just the new page and does not fill a range.
             if (e.Shift) Gekozen.Add(nieuw); else { Gekozen.Clear(); Gekozen.Add(nieuw); }
             ZetHuidig(nieuw);
-            Gekozen1?.Invoke(nieuw);
+            PaginaGekozen?.Invoke(nieuw);
             e.Handled = true;
         }
         else if (e.KeyCode == Keys.Delete) { Verwijderen?.Invoke(); e.Handled = true; }

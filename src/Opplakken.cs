@@ -27,7 +27,7 @@ public sealed class TekstOpplak : Opplak
     /// <summary>
     /// Font size in pixels used only for measuring in Meet.
     /// </summary>
-    private const float FormGrootte = 100f;
+    private const float MeetGrootte = 100f;
 
     public string Tekst = "";
     public float Grootte = 11f;                 // punten
@@ -44,11 +44,11 @@ public sealed class TekstOpplak : Opplak
         var regels = Tekst.Split('\n');
         // Meten op een groot lettertype, zodat afronding op hele pixels niet meetelt;
         // daarna terugschalen naar de lettergrootte.
-        using var groot = new Font("Arial", FormGrootte, GraphicsUnit.Pixel);
+        using var groot = new Font("Arial", MeetGrootte, GraphicsUnit.Pixel);
         float breed = 0;
         foreach (var r in regels)
             breed = Math.Max(breed, TextRenderer.MeasureText(r.Length == 0 ? " " : r, groot, Size.Empty, TextFormatFlags.NoPadding).Width);
-        Vak.Width = Math.Max(Grootte * 0.6f, breed / FormGrootte * Grootte);
+        Vak.Width = Math.Max(Grootte * 0.6f, breed / MeetGrootte * Grootte);
         Vak.Height = regels.Length * Grootte * Regel;
     }
 }

@@ -420,7 +420,7 @@ public sealed class Weergave : ScrollableControl
     }
 
     /// <summary>
-    /// Returns without raising KeyVeranderd when there is nothing to clear.
+    /// Returns without raising KeuzeVeranderd when there is nothing to clear.
     /// </summary>
     public void WisKeuze()
     {
@@ -669,7 +669,7 @@ public sealed class Weergave : ScrollableControl
             case Gereedschap.Tekst:
                 // With the Text tool, clicking an existing text overlay selects it and opens it
                 // for editing instead of creating a new one.
-                if (raak is TekstOpplak bestaand) { Kies1(rPagina, bestaand); BewerkTekst(rPagina, bestaand); return; }
+                if (raak is TekstOpplak bestaand) { KiesOpplak(rPagina, bestaand); BewerkTekst(rPagina, bestaand); return; }
                 if (pagina >= 0)
                 {
                     _w.Stap();
@@ -678,7 +678,7 @@ public sealed class Weergave : ScrollableControl
                     var nieuw = new TekstOpplak { Grootte = Tekstgrootte, Vak = new RectangleF(punt.X, punt.Y - Tekstgrootte * 0.6f, 0, 0) };
                     nieuw.Meet();
                     _w.Paginas[pagina].Opplakken.Add(nieuw);
-                    Kies1(pagina, nieuw);
+                    KiesOpplak(pagina, nieuw);
                     // nieuw is true because Stap was already called above, so BewerkTekst does not
                     // record a second step.
                     BewerkTekst(pagina, nieuw, true);
@@ -700,7 +700,7 @@ public sealed class Weergave : ScrollableControl
                         Vak = new RectangleF(punt.X - maat / 2, punt.Y - maat / 2, maat, maat),
                     };
                     _w.Paginas[pagina].Opplakken.Add(mark);
-                    Kies1(pagina, mark);
+                    KiesOpplak(pagina, mark);
                     Veranderd?.Invoke();
                     PaginaVeranderd?.Invoke(pagina);
                     return;
@@ -718,7 +718,7 @@ public sealed class Weergave : ScrollableControl
                     float hoogte = breedte * Sjabloon.Vak.Height / Math.Max(1f, Sjabloon.Vak.Width);
                     kopie.Vak = new RectangleF(punt.X - breedte / 2, punt.Y - hoogte / 2, breedte, hoogte);
                     _w.Paginas[pagina].Opplakken.Add(kopie);
-                    Kies1(pagina, kopie);
+                    KiesOpplak(pagina, kopie);
                     // After placing the signature the tool returns to Kiezen, and the copy is kept
                     // as the selection so it can be dragged right away.
                     Kies(Gereedschap.Kiezen);
@@ -733,7 +733,7 @@ public sealed class Weergave : ScrollableControl
         {
             LaatVeldLos();
             WisKeuze();
-            Kies1(rPagina, raak);
+            KiesOpplak(rPagina, raak);
             // Pressing on the grip starts a resize, and anywhere else on the overlay starts a
             // move. The start box and text size are stored so that each frame is computed from
             // them.
@@ -805,7 +805,7 @@ public sealed class Weergave : ScrollableControl
     /// <summary>
     /// Marks an overlay and its page as selected, without clearing other selections.
     /// </summary>
-    private void Kies1(int pagina, Opplak o)
+    private void KiesOpplak(int pagina, Opplak o)
     {
         _kPagina = pagina;
         _gekozen = o;
@@ -944,9 +944,8 @@ public sealed class Weergave : ScrollableControl
             {
                 // Change events are raised only if the drag actually moved past the threshold and
                 // recorded a step.
-                bool gesleept = _sleepStap;
                 _sleep = Sleep.Geen;
-                if (gesleept)
+                if (_sleepStap)
                 {
                     Veranderd?.Invoke();
                     PaginaVeranderd?.Invoke(_kPagina);
@@ -1288,7 +1287,7 @@ public sealed class Weergave : ScrollableControl
                         // Lines are 1.15 × the size apart. DrawString with GenericTypographic
                         // draws from the top of the ascent, so subtracting the ascent puts each
                         // baseline at 0.905 × the size below the line's top.
-                        float y = v.Y + i * t.Grootte * 1.15f + t.Grootte * 0.905f - stijg;
+                        float y = v.Y + i * t.Grootte * TekstOpplak.Regel + t.Grootte * TekstOpplak.Stijging - stijg;
                         g.DrawString(regels[i], font, kwast, v.X, y, StringFormat.GenericTypographic);
                     }
                     break;
@@ -1410,9 +1409,8 @@ public sealed class Weergave : ScrollableControl
             g.TranslateTransform(r.X, r.Y);
             g.ScaleTransform(Schaal, Schaal);
             g.SetClip(new RectangleF(0, 0, r.Width / Schaal, r.Height / Schaal));
-            bool bezigMetTekst = _invoer != null;
             // The overlay being edited is left out, because its editor box already shows the text.
-            TekenOpplakken(g, _w.Paginas[i].Opplakken, bezigMetTekst ? _bewerkt : null);
+            TekenOpplakken(g, _w.Paginas[i].Opplakken, _invoer != null ? _bewerkt : null);
             g.Restore(stand);
         }
         TekenKeuze(g, zichtbaar);
@@ -1428,8 +1426,8 @@ public sealed class Weergave : ScrollableControl
         {
             var r = RectangleF.Inflate(SchermVak(_kPagina, _gekozen.Vak), D(3), D(3));
             g.SmoothingMode = SmoothingMode.None;
-            using (var onderkast = new Pen(Stijl.Accent, 1) { DashStyle = DashStyle.Dash })
-                g.DrawRectangle(onderkast, r.X, r.Y, r.Width, r.Height);
+            using (var kader = new Pen(Stijl.Accent, 1) { DashStyle = DashStyle.Dash })
+                g.DrawRectangle(kader, r.X, r.Y, r.Width, r.Height);
             var greep = Greep(SchermVak(_kPagina, _gekozen.Vak));
             g.FillRectangle(Brushes.White, greep);
             using var greepRand = new Pen(Stijl.Accent, 1.5f);
