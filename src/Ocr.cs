@@ -70,7 +70,7 @@ namespace Pdf
             double hoek = (uitslag.TextAngle ?? 0) * Math.PI / 180;
             double cos = Math.Cos(hoek), sin = Math.Sin(hoek);                // OcrLine heeft geen hoek, dus draaien wij terug
             double mx = b.Width / 2.0, my = b.Height / 2.0;
-            PointF terug(double x, double y) =>
+            PointF Terug(double x, double y) =>
                 new((float)(mx + (x - mx) * cos - (y - my) * sin), (float)(my + (x - mx) * sin + (y - my) * cos));
             List<Woord> woorden = [];
             foreach (OcrLine lijn in uitslag.Lines)
@@ -78,10 +78,10 @@ namespace Pdf
                 // Each word gets the span from the line's lowest Top to its highest Bottom as its
                 // height, and that Bottom as the y of both end points, so words on one line share
                 // one bottom edge.
-                double onder = lijn.Words.Min(w => w.BoundingRect.Top), boven = lijn.Words.Max(w => w.BoundingRect.Bottom);
+                double bovenkant = lijn.Words.Min(w => w.BoundingRect.Top), onderkant = lijn.Words.Max(w => w.BoundingRect.Bottom);
                 foreach (OcrWord w in lijn.Words)
-                    woorden.Add(new Woord(w.Text, terug(w.BoundingRect.Left, boven),
-                        terug(w.BoundingRect.Right, boven), (float)(boven - onder)));
+                    woorden.Add(new Woord(w.Text, Terug(w.BoundingRect.Left, onderkant),
+                        Terug(w.BoundingRect.Right, onderkant), (float)(onderkant - bovenkant)));
             }
             return woorden;
         }
@@ -90,30 +90,30 @@ namespace Pdf
         public static void Zet(PdfDoc doc, int pagina, List<Woord> woorden, float schaal)
         {
             if (woorden.Count == 0) return;
-            (double e, double f, double a, double b, double c, double d) = doc.Omrekening(pagina);
+            (double a, double b, double c, double d, double e, double f) = doc.Omrekening(pagina);
             foreach (Woord w in woorden)
             {
                 string tekst = Schoon(w.Tekst);
                 if (tekst.Length == 0) continue;
-                // With Hoogte 50 px and schaal 2, cap is 25 and font about 26.9. For a horizontal
+                // With Hoogte 50 px and schaal 2, cap is 25 and grootte about 26.9. For a horizontal
                 // word (rx 1, ry 0), the baseline then moves about 5.6 page units up from the
                 // bottom edge.
                 float cap = w.Hoogte / schaal;                                // de pixelhoogte van dit woord is de hoofdletterhoogte
-                float font = Math.Max(1, cap / 0.93f);                        // in pdf is een hoofdletter maar 0,93 lettergroottes
-                double lengte = (w.Rechts.X - w.Links.X) / schaal,
-                       hoogte = (w.Rechts.Y - w.Links.Y) / schaal;
-                // Despite its name, hoek is the word's length in page units. Words shorter than
+                float grootte = Math.Max(1, cap / 0.93f);                        // in pdf is een hoofdletter maar 0,93 lettergroottes
+                double dx = (w.Rechts.X - w.Links.X) / schaal,
+                       dy = (w.Rechts.Y - w.Links.Y) / schaal;
+                // lengte is the word's length in page units. Words shorter than
                 // 0.2 are skipped, which also keeps the division on the next line away from zero.
-                double hoek = Math.Sqrt(lengte * lengte + hoogte * hoogte);
-                if (hoek < .2) continue;
-                double rx = lengte / hoek, ry = hoogte / hoek;                // de leesrichting
-                double gx = w.Links.X / schaal + ry * .21 * font, gy = w.Links.Y / schaal - rx * .21 * font; // de basislijn ligt 0,21 lettergroottes boven de onderkant
-                // The linear part a,b,c,d turns both unit vectors and e,f shift the baseline
+                double lengte = Math.Sqrt(dx * dx + dy * dy);
+                if (lengte < .2) continue;
+                double rx = dx / lengte, ry = dy / lengte;                // de leesrichting
+                double gx = w.Links.X / schaal + ry * .21 * grootte, gy = w.Links.Y / schaal - rx * .21 * grootte; // de basislijn ligt 0,21 lettergroottes boven de onderkant
+                // The linear part c,d,e,f turns both unit vectors and a,b shift the baseline
                 // point, so the page transform applies to the direction as well as the origin.
-                doc.OnzichtbareTekst(pagina, tekst, font, hoek,
-                    (a * rx + c * ry, b * rx + d * ry),                       // de richting van de tekst
-                    (a * ry - c * rx, b * ry - d * rx),                       // en die loodrecht erop
-                    (e + gx * a + gy * c, f + gx * b + gy * d));
+                doc.OnzichtbareTekst(pagina, tekst, grootte, lengte,
+                    (c * rx + e * ry, d * rx + f * ry),                       // de richting van de tekst
+                    (c * ry - e * rx, d * ry - f * rx),                       // en die loodrecht erop
+                    (a + gx * c + gy * e, b + gx * d + gy * f));
             }
             // This runs once, after all words are added; an empty list returns before reaching it.
             doc.Vastleggen(pagina);

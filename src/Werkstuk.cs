@@ -301,15 +301,14 @@ public sealed class Werkstuk : IDisposable
             foreach (var (pagina, nieuw, vak) in scans)
             {
                 // NaarPagina applies this affine map from Vak coordinates to page coordinates:
-                // Item1/Item2 are the offset, Item3/Item4 the image of the x axis, Item5/Item6
-                // that of the y axis.
+                // a/b are the offset, c/d the image of the x axis, e/f that of the y axis.
                 var t = Doc.Omrekening(pagina);
                 var maat = Doc.Maat(pagina);
                 // vak is given as fractions of the page size; X 0.5 on a 612-wide page becomes
                 // 306.
                 var stuk = new RectangleF(vak.X * maat.Width, vak.Y * maat.Height, vak.Width * maat.Width, vak.Height * maat.Height);
 
-                (double x, double y) NaarPagina(double vx, double vy) => (t.Item1 + vx * t.Item3 + vy * t.Item5, t.Item2 + vx * t.Item4 + vy * t.Item6);
+                (double x, double y) NaarPagina(double vx, double vy) => (t.a + vx * t.c + vy * t.e, t.b + vx * t.d + vy * t.f);
                 var beeldBeneden = NaarPagina(stuk.X, stuk.Bottom);
                 var beeldBoven = NaarPagina(stuk.Right, stuk.Top);
                 // Both corners are transformed and sorted per axis, so the box stays valid when a
@@ -327,7 +326,7 @@ public sealed class Werkstuk : IDisposable
                     bytes,
                     pagina,
                     nieuw,
-                    [t.Item3 * stuk.Width, t.Item4 * stuk.Width, -t.Item5 * stuk.Height, -t.Item6 * stuk.Height, beeldBeneden.x, beeldBeneden.y],
+                    [t.c * stuk.Width, t.d * stuk.Width, -t.e * stuk.Height, -t.f * stuk.Height, beeldBeneden.x, beeldBeneden.y],
                     paginaBox);
                 // Vak is a field, so Offset changes the stored rectangle itself rather than a
                 // copy; items now measure from the region's top-left corner.
@@ -408,7 +407,7 @@ public sealed class Werkstuk : IDisposable
         // No items: the page is not touched and Vastleggen is not called.
         if (info.Opplakken.Count == 0) return;
         var t = doc.Omrekening(i);      // met de draaiing al verwerkt
-        (double, double) NaarPagina(double vx, double vy) => (t.Item1 + vx * t.Item3 + vy * t.Item5, t.Item2 + vx * t.Item4 + vy * t.Item6);
+        (double, double) NaarPagina(double vx, double vy) => (t.a + vx * t.c + vy * t.e, t.b + vx * t.d + vy * t.f);
         foreach (var o in info.Opplakken)
         {
             switch (o)
@@ -424,7 +423,7 @@ public sealed class Werkstuk : IDisposable
                         // 9.955 ≈ 22.6 below Vak.Y. Index also counts skipped empty lines, so
                         // blank lines keep their space.
                         var (x, y) = NaarPagina(z.Vak.X, z.Vak.Y + r * z.Grootte * TekstOpplak.Regel + z.Grootte * TekstOpplak.Stijging);
-                        doc.Tekst(i, regel, z.Grootte, z.Kleur, t.Item3, t.Item4, -t.Item5, -t.Item6, x, y);
+                        doc.Tekst(i, regel, z.Grootte, z.Kleur, t.c, t.d, -t.e, -t.f, x, y);
                     }
                     break;
                 }
@@ -447,7 +446,7 @@ public sealed class Werkstuk : IDisposable
                     var (x, y) = NaarPagina(b.Vak.X, b.Vak.Bottom);
                     // A JPEG passes its original bytes and no bitmap; any other picture passes
                     // only the decoded bitmap.
-                    doc.Afbeelding(i, b.IsJpeg ? b.Bytes : null, b.IsJpeg ? null : b.Beeld, t.Item3 * b.Vak.Width, t.Item4 * b.Vak.Width, -t.Item5 * b.Vak.Height, -t.Item6 * b.Vak.Height, x, y);
+                    doc.Afbeelding(i, b.IsJpeg ? b.Bytes : null, b.IsJpeg ? null : b.Beeld, t.c * b.Vak.Width, t.d * b.Vak.Width, -t.e * b.Vak.Height, -t.f * b.Vak.Height, x, y);
                     break;
                 }
                 // Unknown item kinds are skipped; the page is still committed below.
