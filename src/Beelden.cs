@@ -382,49 +382,49 @@ public static class Beeldwerk
         // zwart-wit: één bit per pixel, een gezette bit is wit
         int rij = (b.Width + 7) / 8;
         // The buffer starts at zero, so every bit not set below stays black.
-        var buit = new byte[rij * b.Height];
+        var bits = new byte[rij * b.Height];
         var data = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
         unsafe
         {
             for (int y = 0; y < b.Height; y++)
             {
-                byte* V = (byte*)data.Scan0 + y * data.Stride;
+                byte* pixel = (byte*)data.Scan0 + y * data.Stride;
                 for (int x = 0; x < b.Width; x++)
-                    if (V[x * 3] > 127) buit[y * rij + x / 8] |= (byte)(0x80 >> (x & 7));
+                    if (pixel[x * 3] > 127) bits[y * rij + x / 8] |= (byte)(0x80 >> (x & 7));
             }
         }
         b.UnlockBits(data);
-        return new NieuwBeeld(buit, b.Width, b.Height, true);
+        return new NieuwBeeld(bits, b.Width, b.Height, true);
     }
 
     /// <summary>Een afbeelding die al IN de PDF stond, terug uit pdfium tot een gewoon beeld.</summary>
     public static unsafe Bitmap? Lees(nint obj)
     {
-        nint vat = Native.FPDFImageObj_GetBitmap(obj);
-        if (vat == IntPtr.Zero) return null;
+        nint bitmap = Native.FPDFImageObj_GetBitmap(obj);
+        if (bitmap == IntPtr.Zero) return null;
         try
         {
-            int b = Native.FPDFBitmap_GetWidth(vat), h = Native.FPDFBitmap_GetHeight(vat);
-            int stijg = Native.FPDFBitmap_GetStride(vat);
+            int b = Native.FPDFBitmap_GetWidth(bitmap), h = Native.FPDFBitmap_GetHeight(bitmap);
+            int rijLengte = Native.FPDFBitmap_GetStride(bitmap);
             // PDFium bitmap format 1 is grey (1 byte per pixel), 2 is BGR (3 bytes), and 3 and 4
             // carry a fourth byte, which is skipped.
-            int kleuren = Native.FPDFBitmap_GetFormat(vat) switch { 1 => 1, 2 => 3, _ => 4 };
+            int kleuren = Native.FPDFBitmap_GetFormat(bitmap) switch { 1 => 1, 2 => 3, _ => 4 };
             var r = new Bitmap(b, h, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             var data = r.LockBits(new Rectangle(0, 0, b, h), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             // The buffer belongs to the PDFium bitmap, so the pixels are copied out before the
             // finally block destroys it, which happens on errors too.
-            byte* buit = (byte*)Native.FPDFBitmap_GetBuffer(vat);
+            byte* bron = (byte*)Native.FPDFBitmap_GetBuffer(bitmap);
             for (int y = 0; y < h; y++)
             {
-                byte* V = buit + y * stijg;
+                byte* van = bron + y * rijLengte;
                 byte* naar = (byte*)data.Scan0 + y * data.Stride;
                 // PDFium and the 24-bit bitmap both store blue, green, red, so bytes copy across
                 // directly; grey is repeated into all three channels.
-                for (int x = 0; x < b; x++, V += kleuren, naar += 3) { naar[0] = V[0]; naar[1] = kleuren == 1 ? V[0] : V[1]; naar[2] = kleuren == 1 ? V[0] : V[2]; }
+                for (int x = 0; x < b; x++, van += kleuren, naar += 3) { naar[0] = van[0]; naar[1] = kleuren == 1 ? van[0] : van[1]; naar[2] = kleuren == 1 ? van[0] : van[2]; }
             }
             r.UnlockBits(data);
             return r;
         }
-        finally { Native.FPDFBitmap_Destroy(vat); }
+        finally { Native.FPDFBitmap_Destroy(bitmap); }
     }
 }

@@ -175,10 +175,10 @@ public static class Bewerkingen
             {
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                 g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-                using System.Drawing.Imaging.ImageAttributes reding = new();
+                using System.Drawing.Imaging.ImageAttributes rand = new();
                 // Zonder dit trekt hij aan de rand wat van de overkant mee.
-                reding.SetWrapMode(System.Drawing.Drawing2D.WrapMode.TileFlipXY);
-                g.DrawImage(hele, new System.Drawing.Rectangle(0, 0, nw, nh), 0, 0, w, h, System.Drawing.GraphicsUnit.Pixel, reding);
+                rand.SetWrapMode(System.Drawing.Drawing2D.WrapMode.TileFlipXY);
+                g.DrawImage(hele, new System.Drawing.Rectangle(0, 0, nw, nh), 0, 0, w, h, System.Drawing.GraphicsUnit.Pixel, rand);
             }
 
             byte[] nieuw = Jpeg(klein, kwaliteit);
@@ -296,7 +296,7 @@ public static class Bewerkingen
                 // Rotation happens before the width and height are read, so page orientation follows
                 // the upright picture.
                 bool gedraaid = RechtOp(b);
-                bool rug = (b.Flags & (int)System.Drawing.Imaging.ImageFlags.ColorSpaceCmyk) != 0;
+                bool cmyk = (b.Flags & (int)System.Drawing.Imaging.ImageFlags.ColorSpaceCmyk) != 0;
 
                 double w = b.Width, h = b.Height;
                 // A square picture counts as portrait.
@@ -313,7 +313,7 @@ public static class Bewerkingen
                 doc.NieuwePagina(i, paginaBreed, paginaHoog);
                 // The file's own bytes are embedded only for a JPEG that needed no rotation and is not
                 // CMYK. Otherwise the decoded, possibly rotated bitmap is passed instead.
-                bool eigen = jpeg && !gedraaid && !rug;
+                bool eigen = jpeg && !gedraaid && !cmyk;
                 doc.Afbeelding(i, eigen ? raw : null, eigen ? null : b, iw, 0, 0, ih, links, onder);
                 doc.Vastleggen(i++);
             }
