@@ -57,9 +57,9 @@ public static partial class Ingreep
                        .ToHashSet();
          var ops = Knip(code);
          var uit = new MemoryStream(code.Length + 256);
-         // tot is the offset up to which code has been copied; the tel_ counters number texts,
+         // tot is the offset up to which code has been copied; the tel counters number texts,
          // images and forms in drawing order.
-         int tot = 0, tel_t = 0, tel_b = 0, tel_f = 0;
+         int tot = 0, telTeksten = 0, telBeelden = 0, telFormulieren = 0;
          var xobj = bronnen is null ? null : Echt(bronnen.Elements["/XObject"]) as PdfDictionary;
          PdfDictionary? eigen = null;
 
@@ -99,7 +99,7 @@ public static partial class Ingreep
            switch (opdr.Naam)
            {  case "Tj" or "TJ" or "'" or "\"":
                if (!opdr.HeeftTekst) break;
-               int nr = tel_t++;
+               int nr = telTeksten++;
                if (teksten.TryGetValue(nr, out var t))
                {  Tot(opdr, () =>
                   {  if (opdr.Naam == "\"" && opdr.Argumenten.Count >= 3)   // woord- en letterruimte van '"' blijven gelden
@@ -127,7 +127,7 @@ public static partial class Ingreep
                }
                break;
               case "BI":
-               int nrb = tel_b++;
+               int nrb = telBeelden++;
                if (beelden.TryGetValue(nrb, out var bb)) Vervang(opdr, bb, null, ref bronnen);
                break;
               case "Do" when opdr.Argumenten.Count > 0:
@@ -137,11 +137,11 @@ public static partial class Ingreep
                if (Echt(xobj?.Elements[naam]) is PdfDictionary d)
                {  switch (d.Elements.GetName("/Subtype"))
                   {  case "/Image":
-                        int nri = tel_b++;   // inline en losse plaatjes tellen samen
+                        int nri = telBeelden++;   // inline en losse plaatjes tellen samen
                         if (beelden.TryGetValue(nri, out var b)) Vervang(opdr, b, d, ref bronnen);
                         break;
                      case "/Form":
-                        int nrf = tel_f++;
+                        int nrf = telFormulieren++;
                         if (meer.Contains(nrf))
                         {  var bron  = Echt(d.Elements["/Resources"]) as PdfDictionary ?? bronnen;
                            byte[] herzien = Pas(Code(d), ref bron, [..pad, nrf]);
@@ -162,8 +162,8 @@ public static partial class Ingreep
            }
          uit.Write(code, tot, code.Length - tot);   // de rest van de code blijft zoals hij was
          // Only text and image counts are reported; form counts are not.
-         tellingen["t" + niveau] = tel_t;
-         tellingen["b" + niveau] = tel_b;
+         tellingen["t" + niveau] = telTeksten;
+         tellingen["b" + niveau] = telBeelden;
          return uit.ToArray();
       }
 
