@@ -105,11 +105,11 @@ public class Dialoog : Form
         };
         _knoppen.Controls.Add(k);
         // De knop met accent is die waar met Enter op gedrukt wordt.
-        if (accent) AcceptButtonKnop = k;
+        if (accent) _standaardKnop = k;
         return k;
     }
 
-    private Knop AcceptButtonKnop;
+    private Knop _standaardKnop;
 
     protected virtual bool Controleer() => true;
 
@@ -121,12 +121,12 @@ public class Dialoog : Form
             Close();
             e.Handled = true;
         }
-        else if (e.KeyCode == Keys.Enter && ActiveControl is not Knop && AcceptButtonKnop != null
+        else if (e.KeyCode == Keys.Enter && ActiveControl is not Knop && _standaardKnop != null
               // In een veld met meer regels hoort Enter een nieuwe regel te openen.
               && (ActiveControl as Veld)?.Invoer.Multiline != true)
         {
             e.Handled = e.SuppressKeyPress = true;
-            AcceptButtonKnop.Focus();
+            _standaardKnop.Focus();
             if (Controleer()) { DialogResult = DialogResult.OK; Close(); }
         }
         base.OnKeyDown(e);
