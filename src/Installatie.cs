@@ -27,7 +27,7 @@ public static class Installatie
 
     public static bool HasDesktopLink => File.Exists(Koppeling(Bureaublad));
 
-    /// <summary>Zet <paramref name="exe"/> met zijn dll's en de mappen met pdfium in Dir, als PDF.exe.</summary>
+    /// <summary>Zet <paramref name="exe"/> met zijn dll's en de mappen met pdfium in Dir, als PDF.exe; wat er niet naast staat, komt uit de exe.</summary>
     public static void Install(string exe, string version, bool desktopLink)
     {
         string bron = Path.GetDirectoryName(Path.GetFullPath(exe))!;
@@ -36,12 +36,15 @@ public static class Installatie
         {
             File.Copy(exe, Exe, true);
             if (File.Exists(exe + ".config")) File.Copy(exe + ".config", Exe + ".config", true);
+            else Uitpakken("PDF.exe.config", Exe + ".config");
             foreach (var dll in Directory.GetFiles(bron, "*.dll"))
                 File.Copy(dll, Path.Combine(Dir, Path.GetFileName(dll)), true);
-            foreach (var cpu in new[] { "x64", "x86", "arm", "arm64" }.Where(c => Directory.Exists(Path.Combine(bron, c))))
+            foreach (var cpu in new[] { "x64", "x86", "arm", "arm64" })
             {
                 Directory.CreateDirectory(Path.Combine(Dir, cpu));
-                foreach (var f in Directory.GetFiles(Path.Combine(bron, cpu)))
+                if (!File.Exists(Path.Combine(bron, cpu, "libpdfium.so")))
+                    Uitpakken(cpu + "/libpdfium.so", Path.Combine(Dir, cpu, "libpdfium.so"));
+                else foreach (var f in Directory.GetFiles(Path.Combine(bron, cpu)))
                     File.Copy(f, Path.Combine(Dir, cpu, Path.GetFileName(f)), true);
             }
         }
@@ -49,6 +52,14 @@ public static class Installatie
         MaakKoppeling(StartMenu);
         if (desktopLink) MaakKoppeling(Bureaublad);
         else File.Delete(Koppeling(Bureaublad));
+    }
+
+    /// <summary>Schrijft wat PDF.exe in zich draagt (zie PDF.csproj) naar <paramref name="doel"/>: een setup-exe alleen heeft niets naast zich.</summary>
+    static void Uitpakken(string naam, string doel)
+    {
+        using var bron = typeof(Installatie).Assembly.GetManifestResourceStream(naam)!;
+        using var uit = File.Create(doel);
+        bron.CopyTo(uit);
     }
 
     static void MaakKoppeling(string map)
